@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace WpfTest;
+
+public partial class App : Application
+{
+}
