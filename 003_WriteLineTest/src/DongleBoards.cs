@@ -1,4 +1,3 @@
-using DataFlash;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
