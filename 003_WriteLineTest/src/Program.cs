@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using BradeTor;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -199,7 +200,7 @@ namespace WriteLineTest
                     case "-appaddress":
                         if (StrToUInt(args[i].Data, out var appAddress))
                         {
-                            WorkOnBoards.appInitAddr = (int)appAddress;
+                            ucDown.Board.appInitAddr = (int)appAddress;
                             ucDown.cmdEvent = CmdEvent.DOWNLOAD;
                         }
                         else
@@ -500,7 +501,7 @@ namespace WriteLineTest
                 }
             }
 
-            if (ucDown.cmdEvent != CmdEvent.NONE)
+            if (ucDown.cmdEvent != CmdEvent.NULL)
             {
                 ucDown.languageType = "en_US";
                 ucDown.SetNO(1);
@@ -528,7 +529,7 @@ namespace WriteLineTest
                 Log(new OMResult("FAIL", info));
             else if (ucDown.Board.downLoadSta == WorkOnBoards.OPSTA.OK)
                 Log(new OMResult("SUCCESS", info));
-            else if (ucDown.Board.downLoadSta == WorkOnBoards.OPSTA.START)
+            else if (ucDown.Board.downLoadSta == WorkOnBoards.OPSTA.INIT)
                 Log(new OMResult("START", info));
             else if (ucDown.Board.downLoadSta == WorkOnBoards.OPSTA.RUN)
                 Log(new OMResult("RUN", info));
@@ -563,7 +564,7 @@ namespace WriteLineTest
                             WorkOnBoards.appBuff = buf;
                             WorkOnBoards.appBuffLength = buf.Length;
                             WorkOnBoards.appFileName = fileName;
-                            WorkOnBoards.appBuffCRC16 = CylaTo.CRC16_CCITT(buf);
+                            WorkOnBoards.appBuffCRC16 = ucDown.Board.omChip.CRC16_CCITT(buf);
                             return true;
                         }
                         else
@@ -594,7 +595,7 @@ namespace WriteLineTest
                             WorkOnBoards.userBuff = buf;
                             WorkOnBoards.userBuffLength = buf.Length;
                             WorkOnBoards.userFileName = fileName;
-                            WorkOnBoards.userBuffCRC16 = CylaTo.CRC16_CCITT(buf);
+                            WorkOnBoards.userBuffCRC16 = ucDown.Board.omChip.CRC16_CCITT(buf);
                             return true;
                         }
                         else
@@ -624,7 +625,7 @@ namespace WriteLineTest
                             WorkOnBoards.OTPEfuseBuff = buf;
                             WorkOnBoards.OTPEfuseBuffLength = buf.Length;
                             WorkOnBoards.OTPEfuseFileName = fileName;
-                            WorkOnBoards.OTPEfuseBuffCRC16 = CylaTo.CRC16_CCITT(buf);
+                            WorkOnBoards.OTPEfuseBuffCRC16 = ucDown.Board.omChip.CRC16_CCITT(buf);
                             return true;
                         }
                         else
@@ -717,16 +718,16 @@ namespace WriteLineTest
                             {
                                 WorkOnBoards.isCfgSelected = true;
                                 ucDown.Board.cfgData = buf;
-                                ucDown.Board.cfgDataLength = buf.Length;
+                                WorkOnBoards.cfgDataLength = buf.Length;
                                 ucDown.Board.cfgFileName = fileName;
-                                ucDown.Board.cfgCRC16 = CylaTo.CRC16_CCITT(buf);
+                                ucDown.Board.cfgCRC16 = ucDown.Board.omChip.CRC16_CCITT(buf);
                                 return true;
                             }
                             else
                             {
                                 WorkOnBoards.isCfgSelected = false;
                                 ucDown.Board.cfgData = null;
-                                ucDown.Board.cfgDataLength = 0;
+                                WorkOnBoards.cfgDataLength = 0;
                                 ucDown.Board.cfgFileName = string.Empty;
                             }
                         }

@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using BradeTor;
 using System.Diagnostics;
 using System.Windows.Threading;
 using System.Windows;
@@ -238,7 +239,7 @@ namespace WriteLineTest
             IsLockUI = false;
             UCInformation info = new UCInformation();
             str = port + " ";
-            Board.downLoadSta = ret == string.Empty ? WorkOnBoards.OPSTA.SUCESS : WorkOnBoards.OPSTA.FAIL;
+            Board.downLoadSta = ret == string.Empty ? WorkOnBoards.OPSTA.OK : WorkOnBoards.OPSTA.FAIL;
             info.Status = (int)Board.downLoadSta;
             switch (cmdEvent)
             {

@@ -9,6 +9,8 @@ using System.Threading.Tasks;
 using System.IO;
 using System.Linq;
 using GalmeTec;
+using DataGridInfo = WriteLineTest.DataGridInfo;
+using ConfigInfo = WriteLineTest.ConfigInfo;
 
 namespace BradeTor
 {
@@ -66,6 +68,15 @@ namespace BradeTor
         public static bool isMacAddr = false;
         public static bool isEarseFlash = false;
         public static bool isUseExcelMac = false;
+        public static bool isReboot = false;
+        public byte[] UID = null;
+        public WriteLineTest.flash_device_info userInfo = null;
+        public List<ConfigInfo> confList = new List<ConfigInfo>();
+        public List<ConfigInfo> nvdsList = new List<ConfigInfo>();
+        public string cfgFileName = string.Empty;
+        public int readInitAddr = 0;
+        public int readBuffLength = 0;
+        public string readFileName = string.Empty;
         public byte[] bluetoothAddrInfo = new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
         public static bool isAppSelected = false;
         public static string appFileName = string.Empty;
@@ -522,6 +533,7 @@ namespace BradeTor
                     if (romid != null) Log("RomID:" + BitConverter.ToString(romid).Replace("-", ""));
                     if (flashid != null) Log("FlashID:" + BitConverter.ToString(flashid).Replace("-", ""));
                     if (chipid != null) Log("ChipID:" + BitConverter.ToString(chipid).Replace("-", ""));
+                    UID = chipid;
                     if (romid != null)
                     {
                         // The ID bytes are packed big-endian. Example: 66 21 CC 12 gives ROMID
@@ -610,7 +622,7 @@ namespace BradeTor
                                     if (sPort_TxRx(omChip.Unlock(), out rxd, 12, 1000))
                                     {
                                         ret = omChip.Unlock_Check(rxd, out val);
-                                        if (!ret && val == 0)
+                                        if (ret && val == 0)
                                         {
                                             // Set once an unlock succeeds. Run then skips the
                                             // boot-erase check, because the unlock is relied on to
@@ -786,7 +798,7 @@ namespace BradeTor
             return false;
         }
         
-        public bool SetVerify(CylaTo.VERIFY_SET verStatus)
+        public bool SetVerify(VERIFY_SET verStatus)
         {
             byte[] rxd;
             if (sPort_TxRx(omChip.SetVerify(verStatus), out rxd, 12, 1000))
@@ -794,7 +806,7 @@ namespace BradeTor
                 int val;
                 bool result = omChip.SetVerify_Check(rxd, out val);
                 string info = "";
-                if (verStatus == CylaTo.VERIFY_SET.OFF)
+                if (verStatus == VERIFY_SET.DISABLE)
                 {
                     info = languageType == "zh-CN" ? $"关闭" : "Close ";
                 }                    
@@ -1142,7 +1154,7 @@ namespace BradeTor
             byte[] rxData;
             if (IsNewCfgFormat)
             {
-                cfgData = omChip.new_cfg_data_buff;
+                if (string.IsNullOrEmpty(cfgFileName)) cfgData = omChip.new_cfg_data_buff;
                 macAddrOffset = 8451;
 
                 // Group A records begin 256 bytes past offset 8192 (256 * 32). Group B entries
@@ -1150,12 +1162,11 @@ namespace BradeTor
                 int groupAStartAddr = 256 * 32;
 
                 int groupBStartAddr = 0;
+                List<byte> groupABuff = new List<byte>();
+                int indexB = 0;
 
                 if (CfgFileData != null && CfgFileData.Count > 0)
                 {
-                    List<byte> groupABuff = new List<byte>();
-                    int indexB = 0;
-
                     for (int i = 0; i < CfgFileData.Count; i++)
                     {
                         if (CfgFileData[i].IsSelected)
@@ -1164,7 +1175,7 @@ namespace BradeTor
                             if (cfgValue == null) continue;
                             if (CfgFileData[i].Section == 0)
                             {
-                                if (CfgFileData[i].Type == DataGridInfo.TypeEnum.BYTEARRAY)
+                                if (CfgFileData[i].Type == WriteLineTest.TYPE.BD_ADDR)
                                 {
                                     if (isMacAddr)
                                     {
@@ -1202,23 +1213,35 @@ namespace BradeTor
                             }
                         }
                     }
-                    if (groupABuff != null && groupABuff.Count > 0)
-                    {
-                        byte[] groupADatas = groupABuff.ToArray();
-                        Array.Copy(groupADatas, 0, cfgData, groupAStartAddr + 256, groupADatas.Length);
-                    }
+                }
+                // Tags of the command line: confList as section 0, nvdsList as section 1.
+                foreach (ConfigInfo conf in confList)
+                {
+                    groupABuff.AddRange(GalmeTec.FentaNixNVDS.GenTagNvds(conf.Tag, conf.Value));
+                }
+                foreach (ConfigInfo conf in nvdsList)
+                {
+                    List<byte> newBuff = GalmeTec.FentaNixNVDS.GenTagUser(conf.Tag, 1, conf.Value);
+                    if (newBuff == null) continue;
+                    indexB += 1;
+                    Array.Copy(newBuff.ToArray(), 0, cfgData, groupBStartAddr + 256 * indexB, newBuff.Count);
+                }
+                if (groupABuff != null && groupABuff.Count > 0)
+                {
+                    byte[] groupADatas = groupABuff.ToArray();
+                    Array.Copy(groupADatas, 0, cfgData, groupAStartAddr + 256, groupADatas.Length);
                 }
             }
             else
             {
-                cfgData = omChip.cfg_data_buff;
+                if (string.IsNullOrEmpty(cfgFileName)) cfgData = omChip.cfg_data_buff;
                 // Old layout: section 0 tags are packed from offset 4 and section 1 tags from
                 // offset 4 + 0x1000. Each group overwrites the template in place.
                 int AddrA = 4, AddrB = 4 + 0x1000;
+                List<byte> buffA = new List<byte>();
+                List<byte> buffB = new List<byte>();
                 if (CfgFileData != null && CfgFileData.Count > 0)
                 {
-                    List<byte> buffA = new List<byte>();
-                    List<byte> buffB = new List<byte>();
                     for (int i = 0; i < CfgFileData.Count; i++)
                     {
                         if (CfgFileData[i].IsSelected)
@@ -1227,7 +1250,7 @@ namespace BradeTor
                             if (cfgValue == null) continue;
                             if (CfgFileData[i].Section == 0)
                             {
-                                if ((CfgFileData[i].Type == DataGridInfo.TypeEnum.BYTEARRAY) && isMacAddr)
+                                if ((CfgFileData[i].Type == WriteLineTest.TYPE.BD_ADDR) && isMacAddr)
                                 {
                                     byte[] newMac = new byte[6];
                                     Array.Copy(bluetoothAddrInfo, 0, newMac, 0, bluetoothAddrInfo.Length);
@@ -1245,17 +1268,19 @@ namespace BradeTor
                             }
                         }
                     }
+                }
+                confList.ForEach(conf => buffA.AddRange(GalmeTec.FentaNixNVDS.GenTagOld(conf.Tag, conf.Value)));
+                nvdsList.ForEach(conf => buffB.AddRange(GalmeTec.FentaNixNVDS.GenTagOld(conf.Tag, conf.Value)));
 
-                    if (buffA != null && buffA.Count > 0)
-                    {
-                        byte[] datas = buffA.ToArray();
-                        Array.Copy(datas, 0, cfgData, AddrA, datas.Length);
-                    }
-                    if (buffB != null && buffB.Count > 0)
-                    {
-                        byte[] datas = buffB.ToArray();
-                        Array.Copy(datas, 0, cfgData, AddrB, datas.Length);
-                    }
+                if (buffA != null && buffA.Count > 0)
+                {
+                    byte[] datas = buffA.ToArray();
+                    Array.Copy(datas, 0, cfgData, AddrA, datas.Length);
+                }
+                if (buffB != null && buffB.Count > 0)
+                {
+                    byte[] datas = buffB.ToArray();
+                    Array.Copy(datas, 0, cfgData, AddrB, datas.Length);
                 }
             }
             cfgDataLength = cfgData.Length;
@@ -1820,7 +1845,7 @@ namespace BradeTor
             }
 
             // 写校验
-            CylaTo.VERIFY_SET vs = IsNewVerifyMethod ? CylaTo.VERIFY_SET.OFF : CylaTo.VERIFY_SET.ON;
+            VERIFY_SET vs = IsNewVerifyMethod ? VERIFY_SET.DISABLE : VERIFY_SET.ENABLE;
             ret = SetVerify(vs);
             if (ret)
             {
@@ -2062,7 +2087,7 @@ namespace BradeTor
                 }
             }
 
-            if (isCfgSelected)
+            if (isCfgSelected || confList.Count > 0 || nvdsList.Count > 0)
             {
                 Task.Delay(20).Wait();
                 // A selected config table takes priority. The MAC-only template write and its
@@ -2171,6 +2196,25 @@ namespace BradeTor
                 }
             }
 
+            // -read: readBuffLength bytes from readInitAddr go to readFileName.
+            if (!string.IsNullOrEmpty(readFileName))
+            {
+                List<byte> readBuff = new List<byte>();
+                for (int addr = readInitAddr; addr < readInitAddr + readBuffLength; addr += 1024)
+                {
+                    int len = Math.Min(1024, readInitAddr + readBuffLength - addr);
+                    ShowProcInfo(languageType == "zh-CN" ? $"正在读取...{addr:X8}" : $"Reading...{addr:X8}");
+                    if (!sPort_TxRx(omChip.ReadData(addr, len), out byte[] rxd, 12 + len, 1000) || !omChip.ReadData_Check(rxd, out int rLen, out byte[] buff) || rLen != len)
+                    {
+                        msg = languageType == "zh-CN" ? "读数据失败！" : "Failed to read data!";
+                        ShowProcInfo(msg);
+                        return msg;
+                    }
+                    readBuff.AddRange(buff);
+                }
+                File.WriteAllBytes(readFileName, readBuff.ToArray());
+            }
+
             // 读写保护
             if (isReadProtect && isJtagSwdLock)
             {
@@ -2222,7 +2266,7 @@ namespace BradeTor
             } while (again);
 
             // reboot
-            if (isFreqCalib)
+            if (isFreqCalib || isReboot)
             {
                 ret = Reboot();
                 if (ret)
