@@ -888,6 +888,9 @@ namespace WriteLineTest
         public byte[] MacAddr { get; set; }
         public int Status { get; set; }
         public bool IsSetMacAddr { get; set; }
+        public int No { get; set; }
+        public string LogMsg { get; set; } = string.Empty;
+        public string ProcMsg { get; set; } = string.Empty;
 
     }
 

@@ -42,6 +42,12 @@ namespace WriteLineTest
 
         public string ExcelFileName { get; set; }
 
+        // MAC地址范围（Excel模式下取自Excel文件）
+        public byte[]? BlueToothStartAddr { get; set; }
+        public byte[]? BlueToothEndAddr { get; set; }
+        public byte[]? BlueToothCurrAddr { get; set; }
+        public bool IsUseExcelMac { get; set; }
+
         // 其他设置项目 
         public bool IsJTAGSWD { get; set; }
         public bool IsReadProtec { get; set; }

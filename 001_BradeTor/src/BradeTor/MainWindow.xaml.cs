@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using MiniExcelLibs;
 using ValriTia_Multi.Code;
 using GalmeTec;
+using WriteLineTest;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -2942,7 +2943,7 @@ namespace BradeTor
                         SysCfg.AppFileBuff = buff;
                         // The length is taken from the buffer, not from fileLength.
                         SysCfg.AppFileLength = buff.Length;
-                        CylaTo cylaTo = new CylaTo();
+                        CylaTo.CylaTo cylaTo = new CylaTo.CylaTo();
                         SysCfg.AppFileCRC16 = cylaTo.CRC16_CCITT(buff);
                         CheckSingleCondition(UI_CONFIG.AppFile, 1);
                         string str = languageType == "zh-CN" ? "加载App文件成功。" : "Successfully loaded App file.";
@@ -2988,7 +2989,7 @@ namespace BradeTor
                             SysCfg.UserFileName = fullPath;
                             SysCfg.UserFileBuff = buff;
                             SysCfg.UserFileLength = buff.Length;
-                            CylaTo cylaTo = new CylaTo();
+                            CylaTo.CylaTo cylaTo = new CylaTo.CylaTo();
                             SysCfg.UserFileCRC16 = cylaTo.CRC16_CCITT(buff);
                             CheckSingleCondition(UI_CONFIG.UserFile, 1);
                             string str = languageType == "zh-CN" ? "加载User文件成功。" : "Successfully loaded User file.";
@@ -3035,7 +3036,7 @@ namespace BradeTor
                             SysCfg.OTPEfuseFileName = fullPath;
                             SysCfg.OTPEfuseFileBuff = buff;
                             SysCfg.OTPEfuseFileLength = buff.Length;
-                            CylaTo cylaTo = new CylaTo();
+                            CylaTo.CylaTo cylaTo = new CylaTo.CylaTo();
                             SysCfg.OTPEfuseFileCRC16 = cylaTo.CRC16_CCITT(buff);
                             CheckSingleCondition(UI_CONFIG.OTPEfuseFile, 1);
                             string str = languageType == "zh-CN" ? "加载OTP/Efuse文件成功。" : "Successfully loaded OTP/Efuse file.";

@@ -1,390 +1,436 @@
-using Microsoft.VisualBasic;
-using ValriTia_Multi.Code;
-using GalmeTec;
 using System;
-using System.IO.Ports;
 using System.Linq;
-using System.Threading.Tasks;
-using System.Timers;
+using System.Threading;
+using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Media;
+using System.IO.Ports;
+
+using CylaTo;
+using GalmeTec;
+using UCInformation = WriteLineTest.UCInformation;
 
 namespace BradeTor
 {
     /// <summary>
     /// ucDownloadPort.xaml 的交互逻辑
     /// </summary>
-    public partial class ucDownloadPort : UserControl
+    public partial class ucDownloadPort : System.Windows.Controls.UserControl
     {
-        #region 变量
-        /// <summary>
-        /// Board performs the download on this slot's serial port.
-        /// </summary>
-        public WorkOnBoards Board = new WorkOnBoards();
         public int ucNO = 0;
+        bool LastOpenSta = false;
         public int baudrate = 0;
-        public string? curPort { get; set; }
-        public string languageType = "";
-        public bool isLock = false;
-        #endregion
-        #region 函数
-        /// <summary>
-        /// 构造函数
-        /// </summary>
+        public bool IsLockUI = false;
+        public static LinearGradientBrush brushRed;
+        public static LinearGradientBrush brushGreen;
+        public static LinearGradientBrush brushBlue;
+        public static LinearGradientBrush brushGray;
+        public WorkOnBoards Board = new WorkOnBoards();
+        public FreqOffsetCal FreqCal = new FreqOffsetCal();
+        public string curPort = string.Empty;
+        public string languageType = "zh-CN";
+        public bool isLock = true;
         public ucDownloadPort()
         {
             InitializeComponent();
-            Board.Init();
+
+            // The brushes are static and shared by every panel, so only the first instance fetches
+            // them from its own resources.
+            if (brushRed == null) brushRed = (LinearGradientBrush)this.Resources["ProgBarRed"];
+            if (brushGreen == null) brushGreen = (LinearGradientBrush)this.Resources["ProgBarGreen"];
+            if (brushBlue == null) brushBlue = (LinearGradientBrush)this.Resources["ProgBarBlue"];
+            if (brushGray == null) brushGray = (LinearGradientBrush)this.Resources["ProgBarGray"];
+
+            // Progress events come from the board's work thread, which is why the handler marshals
+            // to the UI through the Dispatcher.
             Board.OnFlashProc += Board_OnFlashProc;
-            FreqCal.OnLogHander += FreqCal_OnLogHander;
-            // Board and this control use the same calibrator instance.
-            Board.FreqCal = FreqCal;
+            btnLog.Visibility = Visibility.Visible;
+            this.txbMacAddr.Visibility = Visibility.Collapsed;
         }
-        /// <summary>
-        /// 设置序号
-        /// </summary>
-        /// <param name="ucNo"></param>
-        public void SetNO(int ucNo)
-        {
-            ucNO = ucNo;
-            lab.Content = ucNo;
-            if (languageType == "zh-CN")
-            {
-                labPort.Text = $"{ucNo}#:";
-                btnLog.Content = "日志";
-                btnDownload.Content = "开始";
-            }
-            else
-            {
-                labPort.Text = $"{ucNo}#:";
-                btnLog.Content = "Log";
-                btnDownload.Content = "Start";
-            }
-
-        }
-        /// <summary>
-        /// 控制地址是否显示;地址显示需要修改界面尺寸和内容尺寸
-        /// </summary>
-        /// <param name="show"></param>
-        public void ShowMacAddr(bool show)
-        {
-            if (show)
-            {
-                // With GridUnitType.Auto the number is ignored and the column sizes to its
-                // content. Collapsing txbMacAddr is what actually hides the column.
-                gridPort.ColumnDefinitions[3].Width = new GridLength(130, GridUnitType.Auto);
-                txbMacAddr.Visibility = Visibility.Visible;
-            }
-            else
-            {
-                gridPort.ColumnDefinitions[3].Width = new GridLength(0, GridUnitType.Auto);
-                txbMacAddr.Visibility = Visibility.Collapsed;
-            }
-        }
-        /// <summary>
-        /// 是否显示频偏校准参数
-        /// </summary>
-        /// <param name="show"></param>
-        public void ShowFreqOffset(bool show)
-        {
-            // Sets an absolute height. showHeader adjusts the height relative to this value, so it
-            // must run afterwards for the 21.5 to count.
-            if (show)
-            {
-                this.Height = 147;
-                gridPort.Visibility = Visibility.Collapsed;
-                gridFreqCal.Visibility = Visibility.Visible;
-                TextChanged(new object(), null);
-            }
-            else
-            {
-                this.Height = 50;
-                gridPort.Visibility = Visibility.Visible;
-                gridFreqCal.Visibility = Visibility.Collapsed;
-            }
-        }
-
-        /// <summary>
-        /// 第二次显示表头
-        /// </summary>
-        /// <param name="isShow">是否显示表头</param>
-        public void showHeader(bool isShow)
-        {
-            if (isShow)
-            {
-                gridPort.RowDefinitions[0].Height = new GridLength(20, GridUnitType.Auto);
-                gridPort.UpdateLayout();
-                // Each call that shows the header adds 21.5. Hiding subtracts only when the row
-                // height differs from zero Auto.
-                this.Height += 21.5;
-            }
-            else
-            {
-                if (gridPort.RowDefinitions[0].Height != new GridLength(0, GridUnitType.Auto))
-                {
-                    gridPort.RowDefinitions[0].Height = new GridLength(0, GridUnitType.Auto);
-                    gridPort.UpdateLayout();
-                    this.Height -= 21.5;
-                }
-            }
-        }
-        /// <summary>
-        /// 刷新端口
-        /// </summary>
-        /// <param name="ports">当前可用端口</param>
-        /// <param name="curPortName">当前端口</param>
-        public void RefreshPort(string[] ports, string curPortName)
-        {
-            this.Dispatcher.Invoke(new Action(() =>
-            {
-                if (cboPorts.Items.Count > 0)
-                {
-                    cboPorts.Items.Clear();
-                }
-                // Sorts the caller's array in place, and the empty entry sorts first.
-                Array.Sort(ports);
-                foreach (string s in ports)
-                {
-                    cboPorts.Items.Add(s);
-                }
-                cboPorts.SelectedItem = curPortName;
-            }));
-        }
-        #endregion
-        #region 事件
-        public delegate void DownLoadEnd(int Num, UCInformation info);
-        public event DownLoadEnd? OnDownLoadEnd;
-
-        public delegate void PortChanged(int Num, string portName);
-        public event PortChanged? OnPortChanged;
 
         public delegate void GetNewMacAddr(int Num);
-        public event GetNewMacAddr? OnGetNewMacAddr;
-
-        public delegate void SaveLog(string path, string FilesName = "");
-        public event SaveLog? OnSaveLog;
-
-        public delegate void ShowLog(string str);
-        public event ShowLog? OnShowLog;
-        #endregion
-        #region 控件事件
-        /// <summary>
-        /// 选择口
-        /// </summary>
-        /// <param name="sender"></param>
-        /// <param name="e"></param>
-        private void cboPorts_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        public event GetNewMacAddr OnGetNewMacAddr;
+        public delegate void DownLoadEnd(int Num, UCInformation info);
+        public event DownLoadEnd OnDownLoadEnd;
+        public delegate void PortChanged(int Num, string portName);
+        public event PortChanged OnPortChanged;
+        public delegate void SaveLog(string info, string filesName = "");
+        public event SaveLog OnSaveLog;
+        public delegate void ShowLog(string info);
+        public event ShowLog OnShowLog;
+        public void SetNO(int number) 
         {
-            // Reports -1, so the main window refreshes the lists without recording a slot. A null
-            // selection, as when the list is cleared, changes nothing. An empty entry is reported,
-            // but curPort keeps its previous value.
-            string portName = (string)cboPorts.SelectedItem;
-            if (portName == null)
+            ucNO = number;
+            labNo.Content = languageType == "zh-CN"?(number.ToString() + "# 端口"):(number.ToString() + "# Port");
+            FreqCal.Language = languageType;
+            this.grdFreq.DataContext = this.FreqCal;
+        }
+        public void Log(string info) 
+        {
+            if (OnShowLog != null)
             {
-                if (curPort != null)
-                {
-                    portName = curPort;
-                }
-            }
-            else
-            {
-                if (portName.Length != 0)
-                {
-                    OnPortChanged?.Invoke(-1, portName);
-                    curPort = (string)cboPorts.SelectedItem;
-                    return;
-                }
-                else
-                {
-                    OnPortChanged?.Invoke(-1, portName);
-                }
+                OnShowLog(info);
             }
         }
         /// <summary>
-        /// 按钮
+        /// Fills the progress bar from a board event: blue while running, green on OK and red on
+        /// FAIL; on FAIL the percentage is left out of the text.
         /// </summary>
-        /// <param name="sender"></param>
-        /// <param name="e"></param>
-        private void button_Click(object sender, RoutedEventArgs e)
+        public void Board_OnFlashProc(WorkOnBoards.OPSTA sta, string info, double value, double max)
         {
-            if (sender is Button btn)
-            {
-                if (btn.Name == "btnDownload")
-                {
-                    StartDownload();
-                }
-                else if (btn.Name == "btnLog")
-                {
-                    Log(string.Empty);
-                }
-            }
-        }
-        #endregion
-        #region WorkOnBoard传递过来的事件
-        /// <summary>
-        /// WorkOnBoard传递过来的事件
-        /// </summary>
-        /// <param name="OPSta">操作状态</param>
-        /// <param name="ProcMsg">字符串信息</param>
-        /// <param name="ProcVal">当前值</param>
-        /// <param name="MaxCount">最大值</param>
-        public void Board_OnFlashProc(WorkOnBoards.OPSTA OPSta, string ProcMsg, double ProcVal, double MaxCount)
-        {
-            // Called from the board's worker thread, so UI work is posted to the dispatcher. Only
-            // INIT, RUN, OK and FAIL are handled; other states are ignored.
             try
             {
-                this.Dispatcher.BeginInvoke(new Action(() =>
+                // Invoke blocks the calling thread until the UI has updated, and any exception is
+                // swallowed so a failed UI update never stops the caller.
+                this.Dispatcher.Invoke(() =>
                 {
-                    if (OPSta == WorkOnBoards.OPSTA.INIT || OPSta == WorkOnBoards.OPSTA.RUN)
+                    LinearGradientBrush brush = brushBlue;
+                    if (sta == WorkOnBoards.OPSTA.OK)
                     {
-                        btnDownload.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF2F7CD3"));
-                        bdProgress.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF2F7CD3"));
+                        brush = brushGreen;
                     }
-                    else if (OPSta == WorkOnBoards.OPSTA.OK)
+                    else if (sta == WorkOnBoards.OPSTA.FAIL)
                     {
-                        btnDownload.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF05B937"));
-                        bdProgress.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FF05B937"));
+                        brush = brushRed;
                     }
-                    else if (OPSta == WorkOnBoards.OPSTA.FAIL)
+
+                    if (sta == WorkOnBoards.OPSTA.FAIL)
                     {
-                        btnDownload.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFE70909"));
-                        bdProgress.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFE70909"));
+                        txbStatus.Text = info;
                     }
                     else
                     {
-                        return;
+                        // For example, value 30 with max 120 shows "25.0%". A max of zero would
+                        // give NaN or infinity here.
+                        txbStatus.Text = info + $"  {(value / max) * 100:f1}%";
                     }
-                    btnDownload.Content = ProcMsg;
-                    // Any state other than RUN closes the port. INIT only resets the display. OK
-                    // and FAIL are logged and reported through OnDownLoadEnd, whose status and
-                    // address SaveInfo then records.
-                    if (OPSta != WorkOnBoards.OPSTA.RUN)
-                    {
-                        Board.Disconnect();
-                        cboPorts.IsEnabled = (!Board.sPort.IsOpen && !IsLockUI) ? true : false;
-                        if (OPSta != WorkOnBoards.OPSTA.INIT)
-                        {
-                            ProcMsg = string.Format("{0}#{1}端口({2}):{3}", ucNO, curPort, OPSta, ProcMsg);
-                            Log(ProcMsg, OPSta != WorkOnBoards.OPSTA.OK);
-                            OnSaveLog?.Invoke(ProcMsg);
-                            OnShowLog?.Invoke(ProcMsg);
-                            // When the message contains the end-of-address-sync text, the address
-                            // that was written is also logged and shown.
-                            if (ProcMsg.Contains("同步地址结束"))
-                            {
-                                if (languageType == "zh-CN")
-                                {
-                                    ProcMsg = string.Format("【已用的第{0}个蓝牙地址：{1}】", ucNO, CylaTo.FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":"));
-                                }
-                                else
-                                {
-                                    ProcMsg = string.Format("【The {0} Bluetooth address: {1}】", ucNO, CylaTo.FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":"));
-                                }
-                                txbMacAddr.Text = CylaTo.FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":");
-                                Log(ProcMsg);
-                                OnSaveLog?.Invoke(ProcMsg);
-                                OnShowLog?.Invoke(ProcMsg);
-                            }
-                            OnDownLoadEnd?.Invoke(ucNO, new UCInformation { Port = curPort, No = ucNO, MacAddr = Board.bluetoothAddrInfo, Status = (int)OPSta, LogMsg = ProcMsg, ProcMsg = btnDownload.Content.ToString(), IsSetMacAddr = WorkOnBoards.isMacAddr });
-                        }
-                        // Clearing IsLockUI lets the main window's polling timer see this port as
-                        // finished.
-                        IsLockUI = false;
-                    }
-                }));
+                    prbStatus.Value = value;
+                    prbStatus.Maximum = max;
+                    prbStatus.Foreground = (Brush)brush;
+                } );
             }
             catch (Exception)
             {
+
+            }
+
+        }
+        private void cboPorts_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // Selection changes that fire while the XAML is still loading are ignored, so
+            // OnPortChanged is raised only by real changes after load.
+            if (!this.IsLoaded)
+            {
+                return;
+            }
+            if (cboPorts.SelectedValue is string port)
+            {
+                curPort = port;
+                if (OnPortChanged != null)
+                {
+                    OnPortChanged(ucNO, port);
+                }
             }
         }
-        #endregion
 
-        #region 函数方法
+        private void btnLog_Click(object sender, RoutedEventArgs e)
+        {
+            ucCommLog uc = new ucCommLog();
+            // The window binds to the board's log list directly rather than to a copy.
+            uc.lsbLog.ItemsSource = this.Board.lsLog;
+            var win = new Window
+            {
+                Title = languageType == "zh-CN"? ((ucNO.ToString()) + "# " + curPort + " 收发日志"):((ucNO.ToString()) + "# " + curPort + " Rx And Tx Logs"),
+                Owner = Window.GetWindow(this),
+            };
+            win.Content = uc;
+            win.Width = 400;
+            win.Height = 500;
+            win.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            win.Show();
+        }
+        bool isSingleDownload = false;//用于标记当前下载是普通下载,触发更新mac地址
+        private void btnDownload_Click(object sender, RoutedEventArgs e)
+        {
+            // Only a click on this panel's own button sets the flag, so only a single download
+            // asks the owner for a fresh MAC address.
+            if (WorkOnBoards.isMacAddr)
+            {
+                isSingleDownload = true;
+            }
+            StartDownload();
+        }
         /// <summary>
-        /// A false CheckCondition result means the port can start. Otherwise the same result is
-        /// turned into a failure message and the port is shown as failed without starting. The
-        /// address is requested before the task starts so Board.Start sees it.
+        /// Opens the port and starts the download on a separate thread. It returns early, clearing
+        /// IsLockUI, when no port is selected, baudrate is not positive, no MAC is available or the
+        /// port fails to open.
         /// </summary>
         public void StartDownload()
         {
-            if ((!((bool)Board.mySerialPort.CheckCondition())))
+            string port = cboPorts.SelectedItem as string;
+            if (port == null || baudrate <= 0)
             {
-                if (WorkOnBoards.isMacAddr)
+                IsLockUI = false;
+                return;
+            }
+            if (WorkOnBoards.isMacAddr)
+            {
+                if (isSingleDownload)//mac地址模式下，单独下载更新新地址
                 {
+                    isSingleDownload = false;
+                    // The owner is expected to write the new address into Board.bluetoothAddrInfo
+                    // during this call, before the check below reads it.
                     OnGetNewMacAddr?.Invoke(ucNO);
                 }
-                IsLockUI = true;
-                Task task = new Task(() => { Board.Start(curPort, baudrate); });
-                task.Start();
+                // An all-zero address means none is left to assign, so the download is refused and
+                // the UI is unlocked.
+                if (Board.bluetoothAddrInfo.SequenceEqual(new byte[6]))
+                {
+                    string msg = languageType == "zh-CN" ? "已无可用mac地址" : "No available MAC address";
+                    Board_OnFlashProc(WorkOnBoards.OPSTA.FAIL, msg, 100, 100);
+                    if (Board.sPort.IsOpen)
+                    {
+                        Board.Close();
+                    }
+                    this.IsLockUI = false;
+                    this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+                    this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
+                    this.txbMacAddr.Text = FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16);
+                    msg = ((ucNO).ToString()) + "#:" + port + " " + "MAC:"+FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16) +" "+ msg;
+                    Log(msg);
+                    this.OnSaveLog?.Invoke(msg);
+                    return;
+                }
             }
             else
             {
-                WorkOnBoards.GetFailInfo(Board.mySerialPort.CheckCondition(), 0, 0, out string str, out CylaTo.FLASH_RESULT type);
-                Board.mySerialPort.proMsg = str;
-                Board_OnFlashProc(WorkOnBoards.OPSTA.FAIL, str, 1, 1);
-                Log(Board.mySerialPort.proMsg, true);
+                // Outside MAC mode the address is set to all 0xFF.
+                Board.bluetoothAddrInfo = new byte[6] { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
             }
-        }
-        #endregion
+            this.txbMacAddr.Text = FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16);
+            var info = ((ucNO.ToString()) + "#:" + port + " " + "MAC:" + FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16) + " " + (languageType == "zh-CN" ? "开始下载！" : "Start downloading!"));
+            Log(info);
+            this.OnSaveLog?.Invoke(info);
 
-        #region 日志事件
-        public delegate void UpdateStatus(string msg);
-        /// <summary>
-        /// 更新界面
-        /// </summary>
-        /// <param name="info"></param>
-        /// <returns></returns>
-        public delegate Task UpdateStatusEventHandler(string info);
-        /// <summary>
-        /// 日志更新界面
-        /// </summary>
-        public event UpdateStatusEventHandler? UpdateEventHander;
-        #endregion
-
-        #region 日志方法
-        /// <summary>
-        /// 写入日志
-        /// </summary>
-        /// <param name="Msg"></param>
-        /// <param name="bError"></param>
-        public void Log(string Msg, bool bError = false)
-        {
-            Board.Log(Msg, bError);
-            UpdateEventHander?.Invoke(Msg);
-        }
-        #endregion
-
-        #region 频偏校准
-        bool IsFreqCalProc = false;
-        public FrequencyCalibration FreqCal = new FrequencyCalibration();
-        private void FreqCal_OnLogHander(string msg)
-        {
-            //写日志
-            UpdateEventHander?.Invoke(msg);
-            //保存日志
-            OnSaveLog?.Invoke(msg);
-        }
-        public bool IsLockUI { get; set; }
-
-        #region 频偏控件事件
-
-        private void TextChanged(object sender, TextChangedEventArgs e)
-        {
-            // Raised only while the calibration controls are visible and no calibration is
-            // running. The slot number is read from the label.
-            if (!IsFreqCalProc && gridFreqCal.Visibility == Visibility.Visible)
+            // An open port is closed rather than reused, and IsOpen is then false, so the code
+            // below returns without starting a thread.
+            if (Board.sPort.IsOpen)
             {
-                int num = 0;
-                int.TryParse(lab.Content.ToString(), out num);
-                OnRefreshFreqCalData?.Invoke(num);
+                Board.Close();
+            }
+            else
+            {
+                // The port always opens at 115200; the baudrate field is only passed to Run.
+                if (!Board.Open(port, 115200))
+                {
+                    string msg = languageType == "zh-CN" ? (ucNO + "#:" + port + " 串口打开失败！") : (ucNO + "#:" + port + " Serial port opening failed!");
+                    Log(msg);
+                    OnSaveLog?.Invoke(msg);
+                    msg = languageType == "zh-CN" ? "串口打开失败!" : "Serial port opening failed!";
+                    Board_OnFlashProc(WorkOnBoards.OPSTA.FAIL, msg, 100, 100);
+                    Board.downLoadSta = WorkOnBoards.OPSTA.FAIL;
+                    IsLockUI = false;
+                    return;
+                }
+            }
+            FreqCal.Reset();
+            this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
+            this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+            LastOpenSta = Board.sPort.IsOpen;
+            if (!Board.sPort.IsOpen)
+            {
+                return;
+            }
+            ParameterizedThreadStart pts = new ParameterizedThreadStart(ThreadDownload);
+            // This is a foreground thread, so the process stays alive until a running download
+            // finishes.
+            Thread thrd = new Thread(pts) { IsBackground = false };
+            thrd.Start(port);
+
+        }
+
+        /// <summary>
+        /// Runs the calibration exchange synchronously on the calling thread, which is why the UI
+        /// updates go through Dispatcher.Invoke. It returns true only when the result code is 0 and
+        /// DUTData is non-null.
+        /// </summary>
+        public bool StartFreqCal(byte[] data, out byte[] DUTData)
+        {
+            DUTData = null;
+            var port = this.curPort;
+            if (string.IsNullOrEmpty(port) || baudrate <= 0)
+            {
+                IsLockUI = false;
+                return false;
+            }
+            // Always reopens the port so calibration starts from a fresh connection.
+            if (Board.sPort.IsOpen)
+            {
+                Board.Close();
+            }
+            if (!Board.Open(port, 115200))
+            {
+                string msg = languageType == "zh-CN" ? (ucNO + "#:" + port + " 串口打开失败！") : (ucNO + "#:" + port + " Serial port opening failed!");
+                Log(msg);
+                msg = languageType == "zh-CN" ? "串口打开失败!" : "Serial port opening failed!";
+                Board_OnFlashProc(WorkOnBoards.OPSTA.FAIL, msg, 100, 100);
+                Board.downLoadSta = WorkOnBoards.OPSTA.FAIL;
+                IsLockUI = false;
+                return false;
+            }
+
+            this.Dispatcher.Invoke(() =>
+            {
+                this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
+                this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+                LastOpenSta = Board.sPort.IsOpen;
+            });
+            if (!Board.sPort.IsOpen)
+                return false;
+            var res = Board.EnterCalibrationMode(data, out DUTData);
+            // The port is closed before the result is checked, so it never stays open on failure.
+            Board.Close();
+            this.Dispatcher.Invoke(() =>
+            {
+                this.IsLockUI = false;
+                this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+                this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
+            });
+                
+            if(res != 0 || DUTData == null)
+            {
+                return false;
+            }
+            return true;
+        }
+        /// <summary>
+        /// Runs on the worker thread. The port is closed before the UI is unlocked so the button
+        /// states read IsOpen as false.
+        /// </summary>
+        private void ThreadDownload(object obj)
+        {
+            string portname = (string)obj;
+            Stopwatch sw = Stopwatch.StartNew();
+            Board.downLoadSta = WorkOnBoards.OPSTA.RUN;
+            var res = Board.Run(baudrate);
+            sw.Stop();
+            Board.Close();
+
+            this.Dispatcher.Invoke(() =>
+            {
+                this.IsLockUI = false;
+                this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+                this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
+                UCInformation info = new UCInformation();
+                info.MacAddr = Board.bluetoothAddrInfo;
+                info.IsSetMacAddr = WorkOnBoards.isMacAddr;
+                info.No = ucNO;
+                // An empty string from Run means success and gives Status 2; any other value,
+                // including null, is a failure with Status 3.
+                if (res == string.Empty)
+                {
+                    info.LogMsg = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ": " + ucNO + "#:" + portname + " " + "蓝牙地址:" + FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16) + " " + "下载成功！";
+                    info.Status = 2;
+                    info.ProcMsg = $"下载成功！{sw.ElapsedMilliseconds / 1000.0:f1}sec";
+                    this.txbMacAddr.Text = FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16);
+                }
+                else
+                {
+                    info.LogMsg = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ": " + ucNO + "#:" + portname + " " + "蓝牙地址:" + FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16) + " " + "下载失败！" + res;
+                    // Null is mapped to an empty string so the progress message is never null.
+                    info.ProcMsg = res == null ? "" : res;
+                    info.Status = 3;
+                }
+                OnDownLoadEnd?.Invoke(ucNO, info);
+            });
+        }
+        /// <summary>
+        /// A null list clears the combo box and leaves curPort and the board settings unchanged.
+        /// </summary>
+        public void RefreshPort(string[] lsPorts, string selPort)
+        {
+            cboPorts.ItemsSource = lsPorts;
+            if (lsPorts == null) return;
+            cboPorts.SelectedItem = selPort;
+            curPort = selPort;
+            Board.Baudrate = 115200;
+        }
+        /// <summary>
+        /// portstate is not read. downstate 1 and 2 relabel the download button; other values leave
+        /// the label unchanged.
+        /// </summary>
+        public void ShowInfo(int portstate, string macaddr, int downprocess, int downstate)
+        {
+            this.txbMacAddr.Text = macaddr;
+            this.prbStatus.Value = downprocess;
+            if (downstate == 1)
+                this.btnDownload.Content = "OK";
+            else if (downstate == 2)
+                this.btnDownload.Content = "FAIL";
+        }
+        public void ShowMacAddr(bool show)
+        {
+            if (show)
+                this.txbMacAddr.Visibility = Visibility.Visible;
+            else
+                this.txbMacAddr.Visibility = Visibility.Collapsed;
+        }
+        public void ShowFreqOffset(bool show)
+        {
+            if (show)
+            {
+                this.txbFreqOffsetParam.Visibility = Visibility.Visible;
+                this.txbFreqOffset.Visibility = Visibility.Visible;
+                this.txbRSSI.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                this.txbFreqOffsetParam.Visibility = Visibility.Collapsed;
+                this.txbFreqOffset.Visibility = Visibility.Collapsed;
+                this.txbRSSI.Visibility = Visibility.Collapsed;
+
             }
         }
-        public delegate void RefreshFreqCalData(int Num);
-        public event RefreshFreqCalData? OnRefreshFreqCalData;
-        #endregion
-        #endregion
+        public void showHeader(bool show)
+        {
+            if (show)
+            {
+                lab1.Visibility = Visibility.Visible;
+                lab3.Visibility = Visibility.Visible;
+
+                // The MAC and frequency-offset headers follow the global mode flags, not the
+                // per-panel Show methods.
+                if (WorkOnBoards.isMacAddr)
+                    lab2.Visibility = Visibility.Visible;
+                else
+                    lab2.Visibility = Visibility.Collapsed;
+
+                if (WorkOnBoards.isFreqCalib)
+                {
+                    lab6.Visibility = Visibility.Visible;
+                    lab7.Visibility = Visibility.Visible;
+                    lab8.Visibility = Visibility.Visible;
+                }
+                else
+                {
+                    lab6.Visibility = Visibility.Collapsed;
+                    lab7.Visibility = Visibility.Collapsed;
+                    lab8.Visibility = Visibility.Collapsed;
+                }
+            }
+            else
+            {
+                lab1.Visibility = Visibility.Collapsed;
+                lab2.Visibility = Visibility.Collapsed;
+                lab3.Visibility = Visibility.Collapsed;
+                lab6.Visibility = Visibility.Collapsed;
+                lab7.Visibility = Visibility.Collapsed;
+                lab8.Visibility = Visibility.Collapsed;
+            }
+
+        }
 
         private void btnPort_Click(object sender, RoutedEventArgs e)
         {
@@ -401,20 +447,16 @@ namespace BradeTor
             // slots. The current port stays selected only while it is still present.
             this.Dispatcher.Invoke(new Action(() =>
             {
-                if (cboPorts.Items.Count > 0)
-                {
-                    cboPorts.Items.Clear();
-                }
+                // The list is this slot's ItemsSource (RefreshPort sets it too), so it is replaced, not
+                // edited item by item.
+                cboPorts.ItemsSource = null;
                 string[] portNames = SerialPort.GetPortNames();
                 if (portNames == null || portNames.Length == 0)
                 {
                     return;
                 }
                 Array.Sort(portNames);
-                foreach (string s in portNames)
-                {
-                    cboPorts.Items.Add(s);
-                }
+                cboPorts.ItemsSource = portNames;
                 if (curPort != null)
                 {
                     if (portNames.Contains(curPort))
@@ -431,7 +473,7 @@ namespace BradeTor
             // the next start.
             Board.downLoadSta = WorkOnBoards.OPSTA.INIT;
             Board.bluetoothAddrInfo = WorkOnBoards.isMacAddr ? new byte[6] : new byte[] { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
-            txbMacAddr.Text = CylaTo.FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":");
+            txbMacAddr.Text = FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":");
         }
     }
 }

@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Media;
+using DongleBoards = WriteLineTest.DongleBoards;
 
 namespace GalmeTec
 {

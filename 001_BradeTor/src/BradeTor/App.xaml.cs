@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BradeTor
+{
+    public partial class App : Application
+    {
+    }
+}
