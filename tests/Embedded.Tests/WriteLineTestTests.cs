@@ -25,6 +25,31 @@ namespace Embedded.Tests
         }
 
         [Fact]
+        public void Command_line_tags_land_in_the_config_area_the_board_writes()
+        {
+            var board = new WorkOnBoards { IsNewCfgFormat = true };
+            board.confList.Add(new ConfigInfo(1, TYPE.BD_ADDR, DataGridInfo.Conv(TYPE.BD_ADDR, "112233445566")));
+            board.nvdsList.Add(new ConfigInfo(104, TYPE.BOOL, DataGridInfo.Conv(TYPE.BOOL, "True")));
+
+            // No port is open, so the write stops after the image is built.
+            Assert.False(board.WriteConfigFile_NVDS());
+            Assert.Equal(new byte[] { 1, 6, 0, 0x11, 0x22, 0x33, 0x44, 0x55, 0x66 }, board.cfgData.Skip(0x2100).Take(9));
+            Assert.Equal(new byte[] { 104, 1, 1, 0, 1 }, board.cfgData.Skip(256).Take(5));
+
+            var oldBoard = new WorkOnBoards();
+            oldBoard.confList.Add(new ConfigInfo(1, TYPE.BD_ADDR, new byte[] { 1, 2, 3, 4, 5, 6 }));
+            Assert.False(oldBoard.WriteConfigFile_NVDS());
+            Assert.Equal(new byte[] { 1, 0, 6, 0, 1, 2, 3, 4, 5, 6 }, oldBoard.cfgData.Skip(4).Take(10));
+
+            // A .bin -cfgfile image is written as loaded.
+            byte[] image = Enumerable.Repeat((byte)0x5A, 0x2000).ToArray();
+            var binBoard = new WorkOnBoards { cfgFileName = "cfg.bin", cfgData = image };
+            Assert.False(binBoard.WriteConfigFile_NVDS());
+            Assert.Same(image, binBoard.cfgData);
+            Assert.All(binBoard.cfgData, b => Assert.Equal(0x5A, b));
+        }
+
+        [Fact]
         public void AppSettings_reads_back_plain_and_des_files_and_null_for_an_unreadable_one()
         {
             var rows = new List<DataGridInfo> { new DataGridInfo { Section = 1, IsSelected = true, Tag = 104, Name = "Bond", Value = "True", Type = TYPE.BOOL } };

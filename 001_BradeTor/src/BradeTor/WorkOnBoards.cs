@@ -1269,8 +1269,15 @@ namespace BradeTor
                         }
                     }
                 }
-                confList.ForEach(conf => buffA.AddRange(GalmeTec.FentaNixNVDS.GenTagOld(conf.Tag, conf.Value)));
-                nvdsList.ForEach(conf => buffB.AddRange(GalmeTec.FentaNixNVDS.GenTagOld(conf.Tag, conf.Value)));
+                // Tags of the command line: confList as section 0, nvdsList as section 1.
+                foreach (ConfigInfo conf in confList)
+                {
+                    buffA.AddRange(GalmeTec.FentaNixNVDS.GenTagOld(conf.Tag, conf.Value));
+                }
+                foreach (ConfigInfo conf in nvdsList)
+                {
+                    buffB.AddRange(GalmeTec.FentaNixNVDS.GenTagOld(conf.Tag, conf.Value));
+                }
 
                 if (buffA != null && buffA.Count > 0)
                 {
