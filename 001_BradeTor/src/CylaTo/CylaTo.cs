@@ -81,13 +81,21 @@ namespace CylaTo
             return body.Skip(4).ToArray();
         }
 
-        private static bool Status(byte[] rxd, FRAME_STANDARD_CMD cmd, out int value)
+        /// <summary>
+        /// A reply whose payload is one int32 (a status, an address, a count or a rate).
+        /// </summary>
+        private static bool Status(byte[] rxd, FRAME_TYPE type, int cmd, out int value)
         {
             value = 0;
-            byte[] payload = Payload(rxd, FRAME_TYPE.STANDARD, (int)cmd, 4, 4);
+            byte[] payload = Payload(rxd, type, cmd, 4, 4);
             if (payload == null) return false;
             value = BitConverter.ToInt32(payload, 0);
             return true;
+        }
+
+        private static bool Status(byte[] rxd, FRAME_STANDARD_CMD cmd, out int value)
+        {
+            return Status(rxd, FRAME_TYPE.STANDARD, (int)cmd, out value);
         }
 
         public byte[] SlipSEQ()
@@ -112,11 +120,7 @@ namespace CylaTo
 
         public bool Baudrate_Check(byte[] rxd, out int baudrate)
         {
-            baudrate = 0;
-            byte[] payload = Payload(rxd, FRAME_TYPE.LINK, (int)FRAME_LINK_RSP.SET_BAUDRATE_RSP, 4, 4);
-            if (payload == null) return false;
-            baudrate = BitConverter.ToInt32(payload, 0);
-            return true;
+            return Status(rxd, FRAME_TYPE.LINK, (int)FRAME_LINK_RSP.SET_BAUDRATE_RSP, out baudrate);
         }
 
         public byte[] ReadID(FLASH_CS cs, FLASH_CLOCK clock, FLASH_WIDTH width, int delay, FLASH_OPERATION_PARAM op, int param)
