@@ -50,6 +50,23 @@ namespace Embedded.Tests
         }
 
         [Fact]
+        public void Writing_the_OTP_eFuse_file_leaves_the_User_file_loaded()
+        {
+            string otpFile = Path.GetTempFileName();
+            File.WriteAllBytes(otpFile, new byte[64]);
+            byte[] user = new byte[3000];
+            WorkOnBoards.userFileName = "USER.bin";
+            WorkOnBoards.userBuff = user;
+            WorkOnBoards.OTPEfuseBuff = new byte[64];
+            WorkOnBoards.OTPEfuseBuffLength = 64;
+
+            // No port is open, so the write stops at its first chunk.
+            Assert.False(new WorkOnBoards().WriteOTPEfuseFile(otpFile, 0x60000000));
+            Assert.Equal("USER.bin", WorkOnBoards.userFileName);
+            Assert.Same(user, WorkOnBoards.userBuff);
+        }
+
+        [Fact]
         public void AppSettings_reads_back_plain_and_des_files_and_null_for_an_unreadable_one()
         {
             var rows = new List<DataGridInfo> { new DataGridInfo { Section = 1, IsSelected = true, Tag = 104, Name = "Bond", Value = "True", Type = TYPE.BOOL } };

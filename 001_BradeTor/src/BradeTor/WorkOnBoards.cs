@@ -947,8 +947,6 @@ namespace BradeTor
             // User data goes to the caller-set userInitAddr, with no partition request. Run checks
             // beforehand that this range sits after the app and below the top 16 KB of flash.
             int userStartAddr = userInitAddr;
-            // OpenFile with false fills userBuff, not OTPEfuseBuff, so this method writes from
-            // whatever OTPEfuseBuff already holds.
             if (!OpenFile(FilePath, false))
             {
                 return false;
@@ -1006,11 +1004,6 @@ namespace BradeTor
         public bool WriteOTPEfuseFile(string filePath, int startAddr)
         {
             int userStartAddr = startAddr;
-            if (!OpenFile(filePath, false))
-            {
-                return false;
-            }
-
             if (OTPEfuseBuff == null) return false;
             int lastLen = OTPEfuseBuffLength % 1024;
             int iCount = OTPEfuseBuffLength / 1024 + ((lastLen > 0) ? 1 : 0);
