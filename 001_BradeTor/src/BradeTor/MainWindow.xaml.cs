@@ -725,8 +725,8 @@ namespace BradeTor
                 if (SysCfg != null)
                 {
                     // Accepts a hex value with a 0x prefix, at most ten characters, so at most
-                    // eight hex digits; 0x00012000 is accepted. The text is stored in SysCfg even
-                    // when it is invalid.
+                    // eight hex digits; 0x00012000 is accepted. Only a valid text is stored in
+                    // SysCfg and applied through the UserFile check.
                     Regex regex1 = new Regex("0x[0-9A-Fa-f]+$", RegexOptions.IgnoreCase);
                     bool b = regex1.IsMatch(txb.Text.Trim());
                     if (b && txb.Text.Trim().Length > 10)
@@ -734,8 +734,8 @@ namespace BradeTor
                         b = false;
                     }
                     txb.Foreground = b ? new SolidColorBrush(Colors.Green) : new SolidColorBrush(Colors.Red);
-                    SysCfg.UserStartAddr = txb.Text.Trim();
-                    CheckSingleCondition(UI_CONFIG.UserFileStartAddr, b ? 1 : 0);
+                    if (b) SysCfg.UserStartAddr = txb.Text.Trim();
+                    CheckSingleCondition(UI_CONFIG.UserFile, b ? 1 : 0);
                     return;
                 }
             }
@@ -762,7 +762,7 @@ namespace BradeTor
                         b = false;
                     }
                     txb.Foreground = b ? new SolidColorBrush(Colors.Green) : new SolidColorBrush(Colors.Red);
-                    SysCfg.OTPEfuseOffsetAddr = txb.Text.Trim();
+                    if (b) SysCfg.OTPEfuseOffsetAddr = txb.Text.Trim();
                     CheckSingleCondition(UI_CONFIG.OTPEfuseFile, b ? 1 : 0);
                     return;
                 }
