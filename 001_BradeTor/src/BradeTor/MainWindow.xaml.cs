@@ -332,9 +332,10 @@ namespace BradeTor
                 stpFreqOffset.Visibility = SysCfg.IsFreqCalib ? Visibility.Visible : Visibility.Collapsed;
 
                 // ReadQty needs IsMacAddr, IsUseExcelMac and the Excel file name, all restored
-                // above. Init then builds the ports from the restored settings.
+                // above. Init then builds the ports from the restored settings, with a blank entry
+                // per port when fewer were saved (a first start saved none).
                 ReadQty();
-                Init(SysCfg.PortNum, false);
+                Init(SysCfg.PortNum, SysCfg.UCInform.Count < SysCfg.PortNum);
                 // The window always starts locked, whatever state it was in when it closed.
                 btnLock_Click(btnLock, null);
                 //MAC地址区域是否允许修改
@@ -1605,8 +1606,7 @@ namespace BradeTor
             task.Start();
         }
         /// <summary>
-        /// Takes one download result per 100 ms tick. While MAC assignment is off the queue is left
-        /// as it is and its entries wait.
+        /// Takes one download result per 100 ms tick, with or without MAC assignment.
         /// </summary>
         private void TimerDownloadEnd_Tick(object? sender, EventArgs e)
         {
@@ -1614,7 +1614,7 @@ namespace BradeTor
             {
                 return;
             }
-            if (queueDownloadEnd.Count == 0 || !SysCfg.IsMacAddr)
+            if (queueDownloadEnd.Count == 0)
             {
                 return;
             }
@@ -1698,6 +1698,10 @@ namespace BradeTor
                 {
                     WriteQty(1, 1, 0);
                 }
+            }
+            else
+            {
+                WriteQty(1, info.Status == 3 ? 1 : 0, info.Status == 2 ? 1 : 0);
             }
             up.Board.downLoadSta = (WorkOnBoards.OPSTA)info.Status;
             up.Board_OnFlashProc((WorkOnBoards.OPSTA)info.Status, info.ProcMsg, 100, 100);
