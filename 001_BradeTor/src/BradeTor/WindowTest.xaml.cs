@@ -107,9 +107,9 @@ namespace BradeTor
             if (StTRVal != null)
             {
                 // The text is treated as hex; an empty box still goes through the conversion and
-                // the send.
+                // the send. The reply is read and shown in the RX box and the log.
                 byte[] sbuf = FirmwareFile.HexStrToBytes(StTRVal);
-                Board.sPort_Send(sbuf);
+                Board.sPort_TxRx(sbuf, out _);
             }
         }
 
