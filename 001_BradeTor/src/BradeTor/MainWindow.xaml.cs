@@ -1652,7 +1652,6 @@ namespace BradeTor
                         info.Status = 3;
                         info.ProcMsg = "保存到数据库失败";
                         info.LogMsg = $"{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}: {up.ucNO}#:{up.curPort} 蓝牙地址:{ CylaTo.FirmwareFile.BytesToHexStr(up.Board.bluetoothAddrInfo, ":")} 下载失败！保存到数据库失败";
-                        WriteQty(1, 1, 0);
                     }
                     else
                     {
@@ -1691,18 +1690,10 @@ namespace BradeTor
                                 }
                             }
                         }));
-                        WriteQty(1, 0, 1);
                     }
                 }
-                else if (info.Status == 3)
-                {
-                    WriteQty(1, 1, 0);
-                }
             }
-            else
-            {
-                WriteQty(1, info.Status == 3 ? 1 : 0, info.Status == 2 ? 1 : 0);
-            }
+            WriteQty(1, info.Status == 3 ? 1 : 0, info.Status == 2 ? 1 : 0);
             up.Board.downLoadSta = (WorkOnBoards.OPSTA)info.Status;
             up.Board_OnFlashProc((WorkOnBoards.OPSTA)info.Status, info.ProcMsg, 100, 100);
             Uc_OnSaveLog(info.LogMsg);
