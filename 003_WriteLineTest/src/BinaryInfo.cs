@@ -27,10 +27,10 @@ namespace WriteLineTest {
         /// <summary>
         /// Splits buff into rows of colsize cells numbered from addroffset; 20 bytes at offset
         /// 0x100 with colsize 16 give rows 0x100..0x10F and 0x110..0x113. Returns null on empty
-        /// input or colsize outside 0..128.
+        /// input or colsize outside 1..128.
         /// </summary>
         public static List<List<BinaryInfo>> ToList(byte[] buff, int addroffset, int colsize = 16) {
-            if (buff == null || buff.Length == 0 || colsize < 0 || colsize > 128) return null;
+            if (buff == null || buff.Length == 0 || colsize <= 0 || colsize > 128) return null;
             List<BinaryInfo> blist = new List<BinaryInfo>();
             List<List<BinaryInfo>> listall = new List<List<BinaryInfo>>();
             for (int i = 0; i < buff.Length; i++) {

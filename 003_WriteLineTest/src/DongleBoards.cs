@@ -434,7 +434,7 @@ namespace WriteLineTest
                 if (rxd != null && rxd.Length == 15)
                 {
                     // The reply's length field must be 9, and those 9 payload bytes, starting at
-                    // offset 5, are returned to the caller for ConnectDUT.
+                    // offset 5, are returned to the caller for EnterCalibrationMode.
                     if (rxd[0] == 0xEE && rxd[1] == 0x00 && rxd[2] == 0x00 && (UInt16)(rxd[4] << 8 | rxd[3]) == 0x0009 && CheckSum(rxd))
                     {
                         data = new byte[9];
@@ -616,9 +616,8 @@ namespace WriteLineTest
                 0x1A,
             };
 
-            // This asks for 6 bytes, but both accepted replies are 7 bytes long, so the match
-            // depends on the seventh byte arriving in the same chunk.
-            if (sPort_TxRx(txd, out var rxd, 6, 1000))
+            // Both accepted replies are 7 bytes long.
+            if (sPort_TxRx(txd, out var rxd, 7, 1000))
             {
                 if (rxd != null)
                 {

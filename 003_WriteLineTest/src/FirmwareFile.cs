@@ -48,7 +48,7 @@ namespace WriteLineTest {
                     foreach (string linestr in strlst) {
                         // Reading stops at the first line that does not start with ":", at a bad
                         // checksum or at the end record, and returns what has been read so far.
-                        if (linestr.Substring(0, 1) != ":") break;
+                        if (!linestr.StartsWith(":")) break;
                         byte[] val = HexStrToBytes(linestr.Remove(0, 1)); //第一个是":" 故去掉
                         if (val == null || val.Length == 0) break;
                         byte sum = 0;
@@ -108,7 +108,7 @@ namespace WriteLineTest {
                     string[] strlst = File.ReadAllLines(file);
                     List<byte> numlst = new List<byte>();
                     foreach (string linestr in strlst) {
-                        if (linestr.Substring(0, 1) != ":") break;
+                        if (!linestr.StartsWith(":")) break;
                         byte[] val = HexStrToBytes(linestr.Remove(0, 1)); //第一个是":" 故去掉
                         if (val == null || val.Length == 0) break;
                         byte sum = 0;

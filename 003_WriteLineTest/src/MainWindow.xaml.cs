@@ -12,8 +12,9 @@ namespace WriteLineTest
         public MainWindow()
         {
             InitializeComponent();
-            // Closing here shuts the window as soon as it is constructed.
-            this.Close();
+            // The window closes as soon as it is shown, which ends the application; a download runs
+            // on in its foreground thread.
+            Loaded += (s, e) => this.Close();
         }
     }
 }

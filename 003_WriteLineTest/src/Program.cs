@@ -178,7 +178,7 @@ namespace WriteLineTest
 
                     case "-s":
                     case "-serial":
-                        if (args[i].Data.ToLower().StartsWith("com"))
+                        if (args[i].Data?.ToLower().StartsWith("com") == true)
                             ucDown.curPort = args[i].Data;
                         else
                         {
@@ -231,7 +231,7 @@ namespace WriteLineTest
                             break;
                         }
                     case "-useraddress":
-                        if (StrToUInt(args[i].Data, out var userAddress) && userAddress != 0)
+                        if (StrToUInt(args[i].Data, out var userAddress))
                         {
                             WorkOnBoards.userInitAddr = (int)userAddress;
                             ucDown.cmdEvent = CmdEvent.DOWNLOAD;
@@ -342,7 +342,7 @@ namespace WriteLineTest
                                 return;
                             }
                             temp = null;
-                            if (!StrToUInt(data[0], out dataType) || dataType == 0)
+                            if (!StrToUInt(data[0], out dataType) || dataType == 0 || dataType > byte.MaxValue)
                             {
                                 Log(new OMResult("FAIL", "Tag index error: " + data[0]));
                                 return;
@@ -397,7 +397,7 @@ namespace WriteLineTest
                                     Log(new OMResult("FAIL", "Tag type error: " + data[1]));
                                     return;
                             }
-                            if (data[2] != null || data[2].Length != 0)
+                            if (data[2] != null && data[2].Length != 0)
                                 temp = DataGridInfo.Conv(type, data[2]);
                             if (temp == null)
                             {

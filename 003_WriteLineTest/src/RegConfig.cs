@@ -40,7 +40,7 @@ namespace WriteLineTest
 
             // CreateSubKey opens the subkey or creates it, so even a plain read leaves the subkey
             // behind.
-            var subKey = hKey.CreateSubKey(key, true);
+            using var subKey = hKey.CreateSubKey(key, true);
             if (subKey == null)
             {
                 return default;
@@ -48,9 +48,8 @@ namespace WriteLineTest
 
             object? obj = subKey.GetValue(item);
             // A missing value is first written with the default and then read back, so the first
-            // read also saves the default. A null def makes SetValue throw here, since there is no
-            // try block.
-            if (obj == null)
+            // read also saves the default. A null def is not written and gives default.
+            if (obj == null && def != null)
             {
                 subKey.SetValue(item, def);
             }
@@ -86,17 +85,25 @@ namespace WriteLineTest
                 return false;
             }
 
-            var subKey = hKey.CreateSubKey(key, true);
+            using var subKey = hKey.CreateSubKey(key, true);
             if (subKey == null)
             {
                 return false;
             }
 
-            // Collections of int, double or string are stored as a single comma-joined string,
-            // matching what StringToObject<List<...>> splits apart again.
+            // Collections of int, uint, float, double or string are stored as a single comma-joined
+            // string, matching what StringToObject<List<...>> splits apart again.
             if (value is ICollection<int>)
             {
                 value = string.Join(",", (ICollection<int>)value);
+            }
+            if (value is ICollection<uint>)
+            {
+                value = string.Join(",", (ICollection<uint>)value);
+            }
+            if (value is ICollection<float>)
+            {
+                value = string.Join(",", (ICollection<float>)value);
             }
             if (value is ICollection<double>)
             {
@@ -127,14 +134,12 @@ namespace WriteLineTest
                 return false;
             }
 
-            string[] strRegeditKeyValue = subKey.GetValueNames();            //取出子键的列表
+            string[] strRegeditKeyValue = hKey.GetSubKeyNames();            //取出子键的列表
             if (strRegeditKeyValue == null)
             {
                 return false;
             }
 
-            // Compares value names inside the subkey against the subkey's own name, so this is
-            // true only when the subkey holds a value named the same as the subkey.
             foreach (string keyValue in strRegeditKeyValue)
             {
                 if (keyValue == key)
@@ -164,13 +169,11 @@ namespace WriteLineTest
                 return false;
             }
 
-            // The match on key only gates the deletion; the tree removed is the child named
-            // valueName.
             foreach (string keyValue in strRegeditKeyValue)
             {
-                if (keyValue == key)
+                if (keyValue == valueName)
                 {
-                    subKey.DeleteSubKeyTree(valueName);
+                    subKey.DeleteValue(valueName);
                     return true;
                 }
             }
@@ -191,8 +194,7 @@ namespace WriteLineTest
                 return null;
             }
 
-            // Returns the value names, not the subkey names.
-            return subKey.GetValueNames();
+            return subKey.GetSubKeyNames();
         }
 
 

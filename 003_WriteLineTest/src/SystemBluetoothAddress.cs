@@ -40,13 +40,11 @@ namespace WriteLineTest
             // GetBytes follows the machine's byte order; on little-endian hardware 0x112233445566
             // yields 66 55 44 33 22 11 00 00.
             byte[] addr = BitConverter.GetBytes(value);
-            // Enumerable.Reverse returns a new sequence here and its result is discarded, so addr
-            // keeps the order from GetBytes.
-            Enumerable.Reverse(addr);
+            // Reversed in place, the most significant byte comes first: 00 00 11 22 33 44 55 66.
+            Array.Reverse(addr);
 
-            // Take(6) keeps the low six bytes and drops the two high bytes, so any bits above 48
-            // are lost.
-            return Enumerable.Take(addr, 6).ToArray();
+            // Skip(2) drops the two high bytes, so any bits above 48 are lost.
+            return Enumerable.Skip(addr, 2).ToArray();
         }
 
         public List<BluetoothAddress> AddrInfo { get; set; } = new List<BluetoothAddress>();

@@ -32,6 +32,16 @@ namespace Embedded.Tests
         }
 
         [Fact]
+        public void ReadFile_hex_stops_at_an_empty_line_with_the_data_read_so_far()
+        {
+            string path = TempFile(".hex", ":0400000001020304F2\n\n:02000800AABB91\n:00000001FF\n");
+            uint baseaddr = 0;
+            string name = string.Empty;
+
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, WriteLineTest.FirmwareFile.ReadFile(path, ref baseaddr, ref name));
+        }
+
+        [Fact]
         public void ReadFile_bin_returns_the_bytes_and_a_missing_file_null()
         {
             byte[] image = { 0x10, 0x02, 0xFF, 0x00 };

@@ -29,6 +29,7 @@ namespace Embedded.Tests
         public void ToValue_packs_six_bytes_most_significant_first_and_gives_0_otherwise()
         {
             Assert.Equal(0x112233445566UL, SystemBluetoothAddress.ToValue(new byte[] { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66 }));
+            Assert.Equal(new byte[] { 0x11, 0x22, 0x33, 0x44, 0x55, 0x66 }, SystemBluetoothAddress.ToBytes(0x112233445566UL));
             Assert.Equal(0UL, SystemBluetoothAddress.ToValue(new byte[] { 0x11, 0x22, 0x33, 0x44, 0x55 }));
         }
     }

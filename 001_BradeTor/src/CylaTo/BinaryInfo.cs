@@ -58,9 +58,8 @@ namespace CylaTo
         /// <returns></returns>
         public static List<List<BinaryInfo>> ToList(byte[] buff, int addroffset, int colsize = 16)
         {
-            // colsize must be 1..128; zero passes this check but then fails in the modulo below.
-            // Null or empty input gives null, not an empty list.
-            if (buff == null || buff.Length == 0 || colsize < 0 || colsize > 128) { return null; }
+            // colsize must be 1..128. Null or empty input gives null, not an empty list.
+            if (buff == null || buff.Length == 0 || colsize <= 0 || colsize > 128) { return null; }
 
             //最终返回的 Info 列表
             List<List<BinaryInfo>> result = new List<List<BinaryInfo>>();

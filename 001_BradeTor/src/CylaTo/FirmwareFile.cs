@@ -81,10 +81,9 @@ namespace CylaTo
                     List<byte> hex = new List<byte>();
                     foreach (string str in strs)
                     {
-                        // Parsing stops at the first line not starting with ':'. Bytes gathered so
-                        // far are still returned. An empty line throws here and is reported by the
-                        // catch.
-                        if (str.Substring(0, 1) != ":")
+                        // Parsing stops at the first line not starting with ':', an empty line too.
+                        // Bytes gathered so far are still returned.
+                        if (!str.StartsWith(":"))
                         {
                             break;
                         }
@@ -183,7 +182,7 @@ namespace CylaTo
                     List<byte> hex = new List<byte>();
                     foreach (string str in strs)
                     {
-                        if (str.Substring(0, 1) != ":")
+                        if (!str.StartsWith(":"))
                         {
                             break;
                         }
