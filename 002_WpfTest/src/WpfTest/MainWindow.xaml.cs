@@ -138,10 +138,11 @@ public partial class MainWindow : Window
         prm.Result = "";
         prm.Status = ">>>";
         // Runs off the UI thread; ReadToEnd waits until the program closes its output, and the
-        // verdict is OK only if that output contains "SUCCESS", case-sensitive.
+        // verdict is OK only if that output contains "SUCCESS", case-sensitive. A program that
+        // can't be started or read gives its error as Status and FAIL.
         Task task = new Task(() =>
         {
-            Process pro = new Process();
+            using Process pro = new Process();
             pro.StartInfo.WorkingDirectory = Path.GetDirectoryName(app);
             pro.StartInfo.FileName = app;
             pro.StartInfo.Arguments = prm.Parameter;
@@ -154,6 +155,7 @@ public partial class MainWindow : Window
             pro.WaitForExit();
         });
 
+        task.ContinueWith(t => { prm.Status = t.Exception!.InnerException!.Message; prm.Result = "FAIL"; }, TaskContinuationOptions.OnlyOnFaulted);
         task.Start();
     }
 
@@ -182,6 +184,8 @@ public partial class MainWindow : Window
                 if (temp is not null)
                 {
                     Cfg = temp;
+                    // The saved port lists are stale: every slot shows the live one.
+                    foreach (var item in Cfg.lsParm) item.PortNames = lsPorts;
                     lsvPrm.ItemsSource = Cfg.lsParm;
                 }
             }
