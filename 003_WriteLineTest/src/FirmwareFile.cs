@@ -19,7 +19,7 @@ namespace WriteLineTest {
         public static void CreateFile(string filePath) {
             string? fpath = Path.GetDirectoryName(filePath);
             if (fpath == null) return;
-            if (!Directory.Exists(fpath)) {
+            if (fpath.Length > 0 && !Directory.Exists(fpath)) {
                 Directory.CreateDirectory(fpath);
             }
             if (File.Exists(filePath)) return;
@@ -63,8 +63,9 @@ namespace WriteLineTest {
                         }
                         else if (val[3] == 0x04) {  //Extended Linear Address
                             // The base address is only reported to the caller; data record
-                            // addresses still index from the start of the returned array.
-                            baseaddr = (uint)(val[4] << 24 | val[5] << 16);
+                            // addresses still index from the start of the returned array, so
+                            // only a record before any data sets it.
+                            if (numlst.Count == 0) baseaddr = (uint)(val[4] << 24 | val[5] << 16);
                         }
                         else if (val[3] == 0x00) {
                             // Gaps between records are filled with 0xFF so that a byte's array
@@ -120,7 +121,7 @@ namespace WriteLineTest {
                             break;
                         }
                         else if (val[3] == 0x04) {  //Extended Linear Address
-                            baseaddr = (uint)(val[4] << 24 | val[5] << 16);
+                            if (numlst.Count == 0) baseaddr = (uint)(val[4] << 24 | val[5] << 16);
                         }
                         else if (val[3] == 0x00) {
                             int offset = addr - numlst.Count;//地址有可能进行了跳转

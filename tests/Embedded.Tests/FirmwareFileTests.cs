@@ -14,11 +14,13 @@ namespace Embedded.Tests
         }
 
         [Fact]
-        public void ReadFile_hex_fills_address_gaps_and_reports_the_extended_base()
+        public void ReadFile_hex_fills_address_gaps_and_reports_the_extended_base_of_its_start()
         {
             string hex = ":020000040800F2\n" +
                          ":0400000001020304F2\n" +
                          ":02000800AABB91\n" +
+                         ":020000040801F1\n" +
+                         ":01000000CC33\n" +
                          ":00000001FF\n";
             string path = TempFile(".hex", hex);
             uint baseaddr = 0;
@@ -26,7 +28,7 @@ namespace Embedded.Tests
 
             byte[] data = WriteLineTest.FirmwareFile.ReadFile(path, ref baseaddr, ref name);
 
-            Assert.Equal(new byte[] { 1, 2, 3, 4, 0xFF, 0xFF, 0xFF, 0xFF, 0xAA, 0xBB }, data);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 0xFF, 0xFF, 0xFF, 0xFF, 0xAA, 0xBB, 0xCC }, data);
             Assert.Equal(0x08000000u, baseaddr);
             Assert.Equal(path, name);
         }
@@ -51,6 +53,21 @@ namespace Embedded.Tests
 
             Assert.Equal(image, WriteLineTest.FirmwareFile.ReadFile(path, ref baseaddr, ref name));
             Assert.Null(WriteLineTest.FirmwareFile.ReadFile(path + ".missing.bin", ref baseaddr, ref name));
+        }
+
+        [Fact]
+        public void CreateFile_makes_a_bare_file_name_in_the_current_folder()
+        {
+            string name = Path.GetRandomFileName() + ".log";
+            try
+            {
+                WriteLineTest.FirmwareFile.CreateFile(name);
+                Assert.True(File.Exists(name));
+            }
+            finally
+            {
+                File.Delete(name);
+            }
         }
     }
 }

@@ -931,8 +931,8 @@ namespace BradeTor
             {
                 var tag = txbs[i].Name;
                 bool sta = false;
-                string str = txbBtStartAddr.Text.Trim();
-                bool isHexString = reg.IsMatch(txbBtStartAddr.Text.Trim());
+                string str = txbs[i].Text.Trim();
+                bool isHexString = reg.IsMatch(str);
                 // An all-zero start address is rejected, because six zero bytes are the marker for
                 // "no address could be allocated".
                 if (str == "00:00:00:00:00:00" || !isHexString)
@@ -1602,11 +1602,13 @@ namespace BradeTor
             {
                 return;
             }
-            Task task = new Task(() => { FreqOffsetCal(queuePort.Dequeue()); });
+            int num = queuePort.Dequeue();
+            Task task = new Task(() => { FreqOffsetCal(num); });
             task.Start();
         }
         /// <summary>
-        /// Takes one download result per 100 ms tick, with or without MAC assignment.
+        /// Takes one download result per 100 ms tick, with or without MAC assignment, and handles
+        /// it on the UI thread, so results never run in parallel with each other or the UI.
         /// </summary>
         private void TimerDownloadEnd_Tick(object? sender, EventArgs e)
         {
@@ -1618,8 +1620,7 @@ namespace BradeTor
             {
                 return;
             }
-            Task task = new Task(() => { SaveInfo(queueDownloadEnd.Dequeue()); });
-            task.Start();
+            SaveInfo(queueDownloadEnd.Dequeue());
         }
         /// <summary>
         /// Handles one finished download taken from queueDownloadEnd. info.No is 1-based. For the
@@ -1657,7 +1658,7 @@ namespace BradeTor
                     {
                         this.Dispatcher.Invoke(new Action(() =>
                         {
-                            UInt64 curAddr = SystemBluetoothAddress.ToValue(SysCfg.BlueToothCurrAddr);
+                            UInt64 curAddr = SystemBluetoothAddress.ToValue(info.MacAddr);
                             //从Excel记录中移除已使用的地址
                             if (SysCfg.IsUseExcelMac)
                             {
@@ -1681,7 +1682,7 @@ namespace BradeTor
                                 {
                                     for (int k = 0; k < excelList.Count; k++)
                                     {
-                                        if (curAddr == (UInt64)excelList[k][index])
+                                        if (curAddr == excelList[k].OfType<UInt64>().FirstOrDefault())
                                         {
                                             excelList.RemoveAt(k);
                                             break;
@@ -1763,7 +1764,7 @@ namespace BradeTor
 
         private void Uc_OnShowLog(string info)
         {
-            // SaveInfo calls this from a pool thread, so the list is changed on the UI thread.
+            // Workers call this from other threads, so the list is changed on the UI thread.
             this.Dispatcher.Invoke(new Action(() =>
             {
                 int max = 0;
@@ -2312,14 +2313,7 @@ namespace BradeTor
             list.Add(0x00);
             list.Add(0x00);
             UInt64 end = BitConverter.ToUInt64(list.ToArray(), 0);
-            //curr
-            UInt64 curr = SystemBluetoothAddress.ToValue(SysCfg?.BlueToothCurrAddr);
-
             if (start >= end)
-            {
-                return false;
-            }
-            if (curr >= end)
             {
                 return false;
             }
@@ -2347,6 +2341,12 @@ namespace BradeTor
                         ucDowns[i].Board.downLoadSta = WorkOnBoards.OPSTA.INIT;
                     }
                 }
+            }
+            // Checked after a new range has reset the current address to its start.
+            UInt64 curr = SystemBluetoothAddress.ToValue(SysCfg?.BlueToothCurrAddr);
+            if (curr >= end)
+            {
+                return false;
             }
             return true;
         }
@@ -2394,7 +2394,7 @@ namespace BradeTor
                 }
                 for (int i = 0; i < excelList.Count; i++)
                 {
-                    UInt64 newaddr = (UInt64)excelList[i][columnIndex];
+                    UInt64 newaddr = excelList[i].OfType<UInt64>().FirstOrDefault();
                     if (newaddr != 0)
                     {
                         if (!GetBTAddr(newaddr))
@@ -2656,6 +2656,7 @@ namespace BradeTor
             {
                 lstAddr.Add((UInt64)reader.GetInt64(0));
             }
+            reader.Close();
             if (lstAddr.Count <= 0)
             {
                 return null;
@@ -3258,7 +3259,7 @@ namespace BradeTor
             excelHeader = OMExcel.GetHearder(filename);
             List<List<Object>> tmpExList = new List<List<Object>>();
             //取出去重后的行
-            var array = MiniExcel.Query(filename, true, null, ExcelType.UNKNOWN, "A1", null).Distinct().ToList();
+            var array = MiniExcel.Query(filename, true, null, ExcelType.UNKNOWN, "A1", null).DistinctBy(row => string.Join("\t", ((IDictionary<string, object>)row).Values)).ToList();
             if (array != null && array.Count > 0)
             {
                 if (excelHeader != null && excelHeader.Count > 0)
@@ -3346,10 +3347,10 @@ namespace BradeTor
                                                     }
                                                     str = ((UInt64)h).ToString("000000000000");
                                                 }
-                                                byte[] addr = Convert.FromHexString(str);
-                                                // Any value that does not give exactly six bytes is
-                                                // skipped.
-                                                if (addr.Length != 6)
+                                                byte[] addr = new byte[6];
+                                                // Any value that is not hex or does not give exactly
+                                                // six bytes is skipped.
+                                                if (Convert.FromHexString(str, addr, out _, out int len) != System.Buffers.OperationStatus.Done || len != 6)
                                                 {
                                                     continue;
                                                 }
@@ -3367,7 +3368,11 @@ namespace BradeTor
                                             }
                                         case ExcelHeader.TYPE.ARRAY:
                                             {
-                                                byte[] addr = Convert.FromHexString(str);
+                                                byte[] addr = new byte[str.Length / 2];
+                                                if (Convert.FromHexString(str, addr, out _, out _) != System.Buffers.OperationStatus.Done)
+                                                {
+                                                    continue;
+                                                }
                                                 lsTemp.Add(addr);
                                                 continue;
                                             }
@@ -3426,7 +3431,7 @@ namespace BradeTor
                         {
                             // Rows whose address is already stored are dropped, so reopening a
                             // file resumes where the last session stopped.
-                            if (!hsAddrData.Contains((UInt64)tmpExList[i][macAddrIndexColumn]))
+                            if (!hsAddrData.Contains(tmpExList[i].OfType<UInt64>().FirstOrDefault()))
                             {
                                 excelList.Add(tmpExList[i]);
                             }

@@ -47,8 +47,9 @@ namespace BradeTor
             if (lsPorts == null) return;
             this.cboPorts.SelectedItem = selPort;
             curPort = selPort;
-            // Reopens only if the port was open before and selPort is still in the new list.
-            if (LastOpenSta && cboPorts.SelectedItem != null)
+            // Reopens only if the port was open before, is closed now and selPort is still in the
+            // new list; a port still open stays open.
+            if (LastOpenSta && cboPorts.SelectedItem != null && !Board.sPort.IsOpen)
             {
                 btnOpen_Click(this.btnOpen, null);
             }

@@ -608,13 +608,14 @@ namespace BradeTor
                     {
                         // A status of -1 on these three families is treated as a security lock.
                         // The loop sends Unlock and retries the watchdog disable until it reports
-                        // 0. Any other Unlock result breaks out, and the method still returns
-                        // true.
+                        // 0, three times at most. Any other Unlock result breaks out, and the
+                        // method still returns true.
                         if (val == -1)
                         {
                             if ((ROMID & 0xFFFFFF00) == 0x6621CC00 || (ROMID & 0xFFFFFF00) == 0x6621E100 || (ROMID & 0xFFFFFF00) == 0x6626A100)
                             {
                                 bool again = true;
+                                int tries = 0;
                                 do
                                 {
                                     ret = false;
@@ -644,7 +645,7 @@ namespace BradeTor
                                             break;
                                         }
                                     }
-                                } while (again);
+                                } while (again && ++tries < 3);
                             }
                         }
                         else
@@ -731,6 +732,10 @@ namespace BradeTor
                     string info = languageType == "zh-CN" ? "1.获取Flash状态1成功!" : "1. Successfully obtained Flash status 1!";
                     Log(info);
                 }
+                else
+                {
+                    break;
+                }
 
                 cmd = new byte[8] { 0x35, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
                 data = omChip.ReadFlashStatus(FLASH_CS.INNER, 0x1, 8, 4, cmd);
@@ -744,11 +749,15 @@ namespace BradeTor
                     string info = languageType == "zh-CN" ? "1.获取Flash状态2成功!" : "1. Successfully obtained Flash status 2!";
                     Log(info);
                 }
-                // The only exit with both flags clear leads to the failure message and false. Run
-                // uses flash_unprotect instead.
-                if (!(b1 || b2))
+                else
                 {
                     break;
+                }
+                // Both flags clear is success; a status read with no reply leads to the failure
+                // message and false. Run uses flash_unprotect instead.
+                if (!(b1 || b2))
+                {
+                    return true;
                 }
                 if (sPort_TxRx(omChip.WriteFlashInfo(FLASH_CS.INNER, 0x2, 8, 0, null), out rxd, 12, 1000))
                 {
@@ -1138,6 +1147,10 @@ namespace BradeTor
                         return false;
                     }
                 }
+                else
+                {
+                    return false;
+                }
             }
             return true;
         }
@@ -1344,6 +1357,10 @@ namespace BradeTor
                         Log(info);
                         return false;
                     }
+                }
+                else
+                {
+                    return false;
                 }
             }
             return true;
@@ -2487,10 +2504,12 @@ namespace BradeTor
                                 Task.Delay(20).Wait();
                                 continue;
                             }
-                            // While WEL or WIP is still set, the poll repeats without decrementing
-                            // maxtime, so a part that stays busy keeps this loop running.
+                            // While WEL or WIP is still set, the poll waits and repeats, three times
+                            // at most.
                             if ((buff & 0x03) != 0)//WEL||WIP
                             {
+                                maxtime--;
+                                Task.Delay(20).Wait();
                                 continue;
                             }
                             else
@@ -2571,6 +2590,8 @@ namespace BradeTor
                         }
                         else
                         {
+                            maxtime--;
+                            Task.Delay(20).Wait();
                             continue;
                         }
                     }

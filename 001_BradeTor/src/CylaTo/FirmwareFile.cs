@@ -30,7 +30,8 @@ namespace CylaTo
             {
                 return;
             }
-            if (!Directory.Exists(directoryName))
+            // A bare file name has an empty folder, which is the current one.
+            if (directoryName.Length > 0 && !Directory.Exists(directoryName))
             {
                 Directory.CreateDirectory(directoryName);
             }
@@ -117,9 +118,9 @@ namespace CylaTo
                         else if (data[3] == 0x04)   //起始地址数值 BYTE 0x04
                         {
                             // A type 04 record sets only the upper 16 bits of baseaddr, e.g. 08 00
-                            // gives 0x08000000. It does not offset later data, so the buffer holds
-                            // addresses from 0 of the last segment seen.
-                            baseaddr = (uint)((((uint)data[4]) << 24) | ((uint)(data[5]) << 16));
+                            // gives 0x08000000. It does not offset later data, so only a record
+                            // before any data sets baseaddr: the address where the buffer starts.
+                            if (hex.Count == 0) baseaddr = (uint)((((uint)data[4]) << 24) | ((uint)(data[5]) << 16));
                         }
                         else if (data[3] == 0x00)
                         {
@@ -211,7 +212,7 @@ namespace CylaTo
                         }
                         else if (data[3] == 0x04)   //起始地址数值 BYTE 0x04
                         {
-                            baseaddr = (uint)((((uint)data[4]) << 24) | ((uint)(data[5]) << 16));
+                            if (hex.Count == 0) baseaddr = (uint)((((uint)data[4]) << 24) | ((uint)(data[5]) << 16));
                         }
                         else if (data[3] == 0x00)
                         {
