@@ -333,7 +333,7 @@ namespace WriteLineTest
                     case "-conftag":
                     case "-nvdstag":
                         {
-                            var data = args[i].Data.Split(',');
+                            var data = args[i].Data?.Split(',');
                             TYPE type = TYPE.BD_ADDR;
                             uint dataType = 0;
                             if (data == null || data.Length != 3)
@@ -447,7 +447,7 @@ namespace WriteLineTest
 
                     case "-read":
                         {
-                            string[]? param2 = args[i].Data.Split(",");
+                            string[]? param2 = args[i].Data?.Split(",");
                             if (param2 == null || param2.Length != 3)
                             {
                                 Log(new OMResult("FAIL", "Error reading command parameters"));
@@ -747,9 +747,9 @@ namespace WriteLineTest
                 Thread.Sleep(500);
             }
         }
-        bool StrToUInt(string str, out uint addr)
+        bool StrToUInt(string? str, out uint addr)
         {
-            str = str.ToLower().Trim();
+            str = str?.ToLower().Trim() ?? string.Empty;
             addr = 0;
             int fromBase = 10;
             if (str.ToLower().StartsWith("0x", StringComparison.CurrentCultureIgnoreCase))
