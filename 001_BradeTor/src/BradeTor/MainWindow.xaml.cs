@@ -1593,8 +1593,8 @@ namespace BradeTor
         #endregion
         #region 串口传递给界面的数据
         /// <summary>
-        /// Starts at most one calibration per 100 ms tick, and none while IsCalFreqOffset is set.
-        /// The work runs on a pool thread so the UI stays responsive.
+        /// Starts at most one calibration per 100 ms tick, and none while IsCalFreqOffset is set;
+        /// the tick sets it before the work starts on a pool thread, so the UI stays responsive.
         /// </summary>
         private void TimerDongle_Tick(object? sender, EventArgs e)
         {
@@ -1603,6 +1603,7 @@ namespace BradeTor
                 return;
             }
             int num = queuePort.Dequeue();
+            IsCalFreqOffset = true;
             Task task = new Task(() => { FreqOffsetCal(num); });
             task.Start();
         }
@@ -2790,6 +2791,7 @@ namespace BradeTor
         {
             if (SysCfg == null || ucDowns == null || ucDowns.Count < Num)
             {
+                IsCalFreqOffset = false;
                 return;
             }
             ucDownloadPort ucDown = ucDowns[Num - 1];
@@ -2827,7 +2829,7 @@ namespace BradeTor
                     if (!failedFOList.Contains(Num))
                     {
                         failedFOList.Add(Num);
-                        queuePort.Enqueue(Num);
+                        this.Dispatcher.Invoke(() => queuePort.Enqueue(Num));
                     }
                 }
             }
