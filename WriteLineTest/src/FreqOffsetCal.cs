@@ -170,7 +170,7 @@ namespace WriteLineTest {
 
         }
 
-        bool Disconnnect() {
+        bool Disconnect() {
             bool ok = Dongle.Disconnect();
             string Message = Language == "zh-CN" ? $"{Num}# 6、{(ok ? "断开校准成功" : "断开校准失败")}" : $"{Num}# 6、{(ok ? "Disconnect calibration successful" : "Disconnect calibration failed")}";
             Log(Message);
@@ -209,7 +209,7 @@ namespace WriteLineTest {
                     result = true;
                 }
             }
-            Disconnnect();
+            Disconnect();
             Dongle.Close();
             return result;
         }

@@ -10,7 +10,7 @@ namespace Embedded.Tests
     public class MacSourceTests
     {
         [Fact]
-        public void GetHearder_keeps_the_columns_with_name_tag_and_length()
+        public void GetHeader_keeps_the_columns_with_name_tag_and_length()
         {
             string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx");
             var rows = new List<Dictionary<string, object>>
@@ -20,7 +20,7 @@ namespace Embedded.Tests
             };
             MiniExcel.SaveAs(file, rows, printHeader: false);
 
-            var header = Assert.Single(OMExcel.GetHearder(file));
+            var header = Assert.Single(OMExcel.GetHeader(file));
 
             Assert.Equal(("MAC", 1, 6, ExcelHeader.TYPE.BD_ADDR, 1), (header.Name, header.Tag, header.Length, header.Type, header.No));
         }

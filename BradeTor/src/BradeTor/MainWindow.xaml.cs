@@ -986,7 +986,7 @@ namespace BradeTor
             // Starts every idle port that has a serial port selected. A first pass reserves
             // addresses for all those ports before any download starts, so two ports never pick
             // the same address in one click.
-            if (!CheckSettingCondotion())
+            if (!CheckSettingCondition())
             {
                 return;
             }
@@ -1315,16 +1315,16 @@ namespace BradeTor
             isBusy = true;
             if (languageType == "zh-CN")
             {
-                MessageBoxResult reult;
+                MessageBoxResult result;
                 if (SysCfg != null && !SysCfg.IsUseExcelMac)
                 {
-                    reult = MessageBox.Show("此操作将删除数据库并,修改蓝牙地址段，是否继续？", "操作提示", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+                    result = MessageBox.Show("此操作将删除数据库并,修改蓝牙地址段，是否继续？", "操作提示", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
                 }
                 else
                 {
-                    reult = MessageBox.Show("此操作将删除数据库，是否继续？", "操作提示", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+                    result = MessageBox.Show("此操作将删除数据库，是否继续？", "操作提示", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
                 }
-                if (reult == MessageBoxResult.No)
+                if (result == MessageBoxResult.No)
                 {
                     isBusy = false;
                     return;
@@ -1332,16 +1332,16 @@ namespace BradeTor
             }
             else
             {
-                MessageBoxResult reult;
+                MessageBoxResult result;
                 if (SysCfg != null && !SysCfg.IsUseExcelMac)
                 {
-                    reult = MessageBox.Show("This operation will delete the database and modify the Bluetooth address range. Do you want to continue?", "Operation tips", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+                    result = MessageBox.Show("This operation will delete the database and modify the Bluetooth address range. Do you want to continue?", "Operation tips", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
                 }
                 else
                 {
-                    reult = MessageBox.Show("This operation will delete the database. Do you want to continue?", "Operation tips", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+                    result = MessageBox.Show("This operation will delete the database. Do you want to continue?", "Operation tips", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
                 }
-                if (reult == MessageBoxResult.No)
+                if (result == MessageBoxResult.No)
                 {
                     isBusy = false;
                     return;
@@ -2204,7 +2204,7 @@ namespace BradeTor
         ///                         检查下载条件
         /// </summary>
         /// <returns></returns>
-        private bool CheckSettingCondotion()
+        private bool CheckSettingCondition()
         {
             // Collects every missing setting into one numbered message, one item per line, and
             // returns false if any setting is missing.
@@ -2318,22 +2318,22 @@ namespace BradeTor
             {
                 return false;
             }
-            bool stA = false, edB = false;
+            bool startChanged = false, endChanged = false;
             if (SysCfg != null)
             {
                 if (SysCfg.BlueToothStartAddr == null || !SysCfg.BlueToothStartAddr.SequenceEqual(btStart))
                 {
                     SysCfg.BlueToothStartAddr = btStart;
-                    stA = true;
+                    startChanged = true;
                 }
                 if (SysCfg.BlueToothEndAddr == null || !SysCfg.BlueToothEndAddr.SequenceEqual(btEnd))
                 {
                     SysCfg.BlueToothEndAddr = btEnd;
-                    edB = true;
+                    endChanged = true;
                 }
                 // Changing either bound restarts allocation from the new start and sets every port
                 // back to INIT. This way no port keeps an address from the old range.
-                if (stA || edB)
+                if (startChanged || endChanged)
                 {
                     SysCfg.BlueToothCurrAddr = btStart;
                     txbBtCurrAddr.Text = CylaTo.FirmwareFile.BytesToHexStr(SysCfg.BlueToothCurrAddr, ":");
@@ -3258,7 +3258,7 @@ namespace BradeTor
                 }
                 filename = openFile.FileName;
             }
-            excelHeader = OMExcel.GetHearder(filename);
+            excelHeader = OMExcel.GetHeader(filename);
             List<List<Object>> tmpExList = new List<List<Object>>();
             //取出去重后的行
             var array = MiniExcel.Query(filename, true, null, ExcelType.UNKNOWN, "A1", null).DistinctBy(row => string.Join("\t", ((IDictionary<string, object>)row).Values)).ToList();

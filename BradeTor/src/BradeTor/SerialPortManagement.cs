@@ -38,7 +38,7 @@ namespace BradeTor
     public class SerialPortManagement : ViewModeBase
     {
         
-        public delegate void DeviceChange(string addPort, string delelePort);
+        public delegate void DeviceChange(string addPort, string deletePort);
         public event DeviceChange? OnDeviceChanged;
         List<SerialPortStatus> allPorts { get; set; } = new List<SerialPortStatus>();
         public string[]  PortNames { get; set; }

@@ -104,12 +104,12 @@ namespace BradeTor
 
         private void btnSend_Click(object sender, RoutedEventArgs e)
         {
-            string StTRVal = txbSend.Text;
-            if (StTRVal != null)
+            string hexText = txbSend.Text;
+            if (hexText != null)
             {
                 // The text is treated as hex; an empty box still goes through the conversion and
                 // the send. The reply is read and shown in the RX box and the log.
-                byte[] sbuf = FirmwareFile.HexStrToBytes(StTRVal);
+                byte[] sbuf = FirmwareFile.HexStrToBytes(hexText);
                 Board.sPort_TxRx(sbuf, out _);
             }
         }

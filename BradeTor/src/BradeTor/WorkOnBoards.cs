@@ -1530,8 +1530,8 @@ namespace BradeTor
             if (sPort_TxRx(omChip.ReadData(addr, cmdSize), out Rx, 12 + cmdSize, 1000))
             {
                 int dataLenRX;
-                byte[] organRx;
-                if (omChip.ReadData_Check(Rx, out dataLenRX, out organRx) && cmdSize == dataLenRX && organRx != null && (organRx.Length >= 6))
+                byte[] readBack;
+                if (omChip.ReadData_Check(Rx, out dataLenRX, out readBack) && cmdSize == dataLenRX && readBack != null && (readBack.Length >= 6))
                 {
                     string info;
                     int m = bluetoothAddrInfo.Length;
@@ -1539,7 +1539,7 @@ namespace BradeTor
                     {
                         // The chip holds the address reversed. Byte j read back must equal byte 5
                         // - j of bluetoothAddrInfo.
-                        if (bluetoothAddrInfo[m - 1 - j] != organRx[j])
+                        if (bluetoothAddrInfo[m - 1 - j] != readBack[j])
                         {
                             info = languageType == "zh-CN" ? "蓝牙地址设置失败!" : "Bluetooth address set failed!";
                             Log(info);
@@ -2004,7 +2004,7 @@ namespace BradeTor
                 Task.Delay(20).Wait();
                 // 先读回查看是否已经烧录，以sums/ff为准
                 int SIZE = 0;
-                int LLC_OTP_SIZE = 0;
+                int OTP_EFUSE_BASE = 0;
                 int CHIP_FREQ_CODE_SIZE = 0;
                 if ((ROMID & 0xFFFFF000) == 0x6621D000)
                 {
@@ -2016,10 +2016,8 @@ namespace BradeTor
                     {
                         SIZE = 16 * 1024;
                     }
-                    // LLC_OTP_SIZE is used as the base address of the OTP or eFuse region, not as
-                    // a size. The last CHIP_FREQ_CODE_SIZE bytes are held back from the usable
-                    // space.
-                    LLC_OTP_SIZE = 0x60000000;
+                    // The last CHIP_FREQ_CODE_SIZE bytes are held back from the usable space.
+                    OTP_EFUSE_BASE = 0x60000000;
                     CHIP_FREQ_CODE_SIZE = 32;
                     if (OTPEfuseBuffLength % 0x4 != 0)
                     {
@@ -2030,7 +2028,7 @@ namespace BradeTor
                 else if ((ROMID & 0xFFFFFF00) == 0x6621E100 || (ROMID & 0xFFFFFF00) == 0x6626A100)
                 {
                     SIZE = 32;
-                    LLC_OTP_SIZE = 0x70000000;
+                    OTP_EFUSE_BASE = 0x70000000;
                     CHIP_FREQ_CODE_SIZE = 16;
                 }
                 else
@@ -2048,7 +2046,7 @@ namespace BradeTor
                     ShowProcInfo(msg);
                     return msg;
                 }
-                ret = ReadOTPEfuseData(LLC_OTP_SIZE + OTPEfuseOffsetAddr, OTPEfuseBuffLength, out var value);
+                ret = ReadOTPEfuseData(OTP_EFUSE_BASE + OTPEfuseOffsetAddr, OTPEfuseBuffLength, out var value);
                 if (ret)
                 {
                     if (value)
@@ -2071,7 +2069,7 @@ namespace BradeTor
                 {
                     return msg;
                 }
-                ret = WriteOTPEfuseFile(OTPEfuseFileName, LLC_OTP_SIZE + OTPEfuseOffsetAddr);
+                ret = WriteOTPEfuseFile(OTPEfuseFileName, OTP_EFUSE_BASE + OTPEfuseOffsetAddr);
                 if (ret)
                 {
                     msg = languageType == "zh-CN" ? "写OTP/Efuse文件成功！" : "Successfully wrote OTP/Efuse file!";
@@ -2087,7 +2085,7 @@ namespace BradeTor
                 }
                 if (IsNewVerifyMethod)
                 {
-                    ret = ReadCRC16(LLC_OTP_SIZE + OTPEfuseOffsetAddr, OTPEfuseBuffLength, OTPEfuseBuffCRC16, 2000);
+                    ret = ReadCRC16(OTP_EFUSE_BASE + OTPEfuseOffsetAddr, OTPEfuseBuffLength, OTPEfuseBuffCRC16, 2000);
                     if (ret)
                     {
                         msg = languageType == "zh-CN" ? "OTP/Efuse校验CRC成功！" : "OTP/Efuse successfully verified CRC!";
@@ -2337,7 +2335,7 @@ namespace BradeTor
         private int getFlashSRFormat(int flash_id, out ushort bpxMask)
         {//Flash Memory Manufacturers ID Code
 
-            int key_len = 0;
+            int srCount = 0;
             ushort bmp = 0, bmp_2 = 0;
             string sr_fmt_str = "Status Register format: \n";
 
@@ -2348,35 +2346,35 @@ namespace BradeTor
                 case 0x00854411:
                 case 0x00854412:
                     sr_fmt_str += "SRP | BP4 | BP3 | BP2 | BP1 | BP0 | WEL | WIP";
-                    key_len = 1;
+                    srCount = 1;
                     bmp = 0x7C;//BP4/BP3/BP2/BP1/BP0
                     break;
                 case 0x00C84019:
                     sr_fmt_str += "HOLD/RST | DRV1 | DRV0 | ADP | EE  | PE   | DC1 | DC0\n";
                     sr_fmt_str += "   SUS1  | SRP1 |  LB3 | LB2 | LB1 | SUS2 | QE  | ADS\n ";
                     sr_fmt_str += "   SRP0  | BP4  |  BP3 | BP2 | BP1 | BP0  | WEL | WIP";
-                    key_len = 3;
+                    srCount = 3;
                     bmp = 0x27C;
                     break;
                 case 0x00C86414:
                     sr_fmt_str += "SRP | LB | CMP | BP2 | BP1 | BP0 | WEL | WIP";
-                    key_len = 1;
+                    srCount = 1;
                     bmp_2 = 0x20;
                     bmp = 0x1C;//BP2/BP1/BP0
                     break;
                 default:
                     sr_fmt_str += "SUS1 | CMP | LB3 | LB2 | LB1 | SUS2 | QE  | SRP1\n";
                     sr_fmt_str += "SRP0 | BP4 | BP3 | BP2 | BP1 | BP0  | WEL | WIP";
-                    key_len = 2;
+                    srCount = 2;
                     bmp_2 = 0x4200;
                     bmp = 0x7C;//BP4/BP3/BP2/BP1/BP0
                     break;
             }
             // The mask holds the block-protect bits, plus CMP and related bits of the second
-            // register where the layout has them. The returned length is the number of status
+            // register where the layout has them. The returned count is the number of status
             // registers to read.
             bpxMask = (ushort)(bmp_2 | bmp);
-            return key_len;
+            return srCount;
         }
 
         private bool read_flash_status_register(int SR_Count, out uint flash_sr)
@@ -2530,11 +2528,11 @@ namespace BradeTor
             }
             else
             {
-                var key_len = getFlashSRFormat(flash_id, out ushort bmp);
+                var srCount = getFlashSRFormat(flash_id, out ushort bmp);
                 byte stsaddr = 0x10;
                 cmd[0] = 0x01;
                 cmd[1] = (byte)(sr & 0xff);
-                if (key_len == 2)
+                if (srCount == 2)
                 {
                     // Two-register parts get both bytes in one 0x01 command, with a longer length
                     // field.
@@ -2612,9 +2610,9 @@ namespace BradeTor
             //根据历史,flash application note:
             //1)全Flash写入保护时SRP0=0;SRP1=1,
             //status指示第二个status reg,该reg没有BPX
-            int key_len = getFlashSRFormat(flash_id, out ushort bmp);
+            int srCount = getFlashSRFormat(flash_id, out ushort bmp);
 
-            if (!read_flash_status_register(key_len, out uint sr))
+            if (!read_flash_status_register(srCount, out uint sr))
             {
                 return false;
             }
@@ -2628,7 +2626,7 @@ namespace BradeTor
                     return false;
                 }
 
-                if (!read_flash_status_register(key_len, out sr))
+                if (!read_flash_status_register(srCount, out sr))
                 {
                     return false;
                 }

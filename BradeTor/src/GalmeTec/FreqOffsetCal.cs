@@ -180,7 +180,7 @@ namespace GalmeTec
                 return false;
             }
         }
-        private bool Disconnnect()
+        private bool Disconnect()
         {
             bool result = Dongle.Disconnect();
             string msg_disc = Language == "zh-CN" ? $"{Num}# 6、{(result ? "断开校准成功" : "断开校准失败")}" : $"{Num}# 6、{(result ? "Disconnect calibration successful" : "Disconnect calibration failed")}";
@@ -217,7 +217,7 @@ namespace GalmeTec
 
             }
             // Disconnect and Close always run, whatever the result.
-            Disconnnect();
+            Disconnect();
             Dongle.Close();
             return rlt;
         }

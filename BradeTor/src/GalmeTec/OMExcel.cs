@@ -9,7 +9,7 @@ namespace GalmeTec
 {
     public class OMExcel
     {
-        //使用 MinExcel 二次封装功能
+        //使用 MiniExcel 二次封装功能
         private static FileStream MiniExcel_OpenSharedRead(string path)
         {
             //多线程读取 excel
@@ -33,7 +33,7 @@ namespace GalmeTec
             return headerRow.ToDictionary(x => x.Key, x => x.Value);
         }
 
-        public static List<ExcelHeader> GetHearder(string file)
+        public static List<ExcelHeader> GetHeader(string file)
         {
             List<ExcelHeader> list = new List<ExcelHeader>();
 
@@ -56,26 +56,26 @@ namespace GalmeTec
                 ExcelHeader _ExcelHeader = new ExcelHeader();
                 for (int ss_i = 0; ss_i < ss.Length; ss_i++)
                 {
-                    string[] _HId = ss[ss_i].Split('=');
+                    string[] pair = ss[ss_i].Split('=');
                     // Pairs without exactly one '=' or with an empty side are ignored.
-                    if (_HId.Length != 2 || _HId[0] == null || _HId[1] == null || _HId[0].Length == 0 || _HId[1].Length == 0) { continue; }
-                    switch (_HId[0].ToUpper())
+                    if (pair.Length != 2 || pair[0] == null || pair[1] == null || pair[0].Length == 0 || pair[1].Length == 0) { continue; }
+                    switch (pair[0].ToUpper())
                     {
                         case "NAME":  //字段名称
-                            _ExcelHeader.Name = _HId[1];
+                            _ExcelHeader.Name = pair[1];
                             break;
                         case "TAG":   //tag 类型
-                            if (!int.TryParse(_HId[1], out int _tagid)) { break; }
+                            if (!int.TryParse(pair[1], out int _tagid)) { break; }
                             _ExcelHeader.Tag = _tagid;
                             break;
                         case "LENGTH":  //字段长度
-                            if (!int.TryParse(_HId[1], out int _length)) { break; }
+                            if (!int.TryParse(pair[1], out int _length)) { break; }
                             _ExcelHeader.Length = _length;
                             break;
                         case "TYPE":    //数据类型 基本属性 ，HEX字符数组 0~9数字 BOOLEAN
                             // An unparsable TYPE keeps the default STRING; out-of-range numbers
                             // are cast without a check.
-                            if (int.TryParse(_HId[1], out int _type))
+                            if (int.TryParse(pair[1], out int _type))
                             {
                                 _ExcelHeader.Type = (ExcelHeader.TYPE)_type;
                             }
