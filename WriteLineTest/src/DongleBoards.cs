@@ -336,7 +336,6 @@ namespace WriteLineTest
                 return false;
             }
 
-            rxd = null;
             if (!sPort_Send(txd))
             {
                 return false;
@@ -349,11 +348,8 @@ namespace WriteLineTest
 
             // Uses the shortened-gap receiver. sPort_TxRx_Cal uses sPort_Recv_Cal instead, which
             // keeps the full timeout between chunks.
-            if (sPort_RecvEx(out var bytes, rxlen, timeout))
+            if (sPort_RecvEx(out rxd, rxlen, timeout))
             {
-                rxd = bytes;
-                bytes = null;
-
                 return true;
             }
 
@@ -372,7 +368,6 @@ namespace WriteLineTest
                 return false;
             }
 
-            rxd = null;
             if (!sPort_Send(txd))
             {
                 return false;
@@ -383,11 +378,8 @@ namespace WriteLineTest
                 return true;
             }
 
-            if (sPort_Recv_Cal(out var bytes, rxlen, timeout))
+            if (sPort_Recv_Cal(out rxd, rxlen, timeout))
             {
-                rxd = bytes;
-                bytes = null;
-
                 return true;
             }
 

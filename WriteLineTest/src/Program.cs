@@ -90,8 +90,6 @@ namespace WriteLineTest
 
         public OMResult(string result, string reason)
         {
-            this.result = string.Empty;
-            this.reason = string.Empty;
             this.result = result;
             this.reason = reason;
         }

@@ -305,8 +305,8 @@ namespace BradeTor
                 {
                     txbBtCurrAddr.Text = CylaTo.FirmwareFile.BytesToHexStr(SysCfg.BlueToothCurrAddr, ":");
                 }
-                txbBtStartAddr.IsEnabled = (bool)chkMacAddr.IsChecked ? true : false;
-                txbBtEndAddr.IsEnabled = (bool)chkMacAddr.IsChecked ? true : false;
+                txbBtStartAddr.IsEnabled = (bool)chkMacAddr.IsChecked;
+                txbBtEndAddr.IsEnabled = (bool)chkMacAddr.IsChecked;
                 if (!SysCfg.IsUseExcelMac)
                 {
                     radCommType.IsChecked = true;
@@ -517,8 +517,8 @@ namespace BradeTor
                 ucDown.languageType = languageType;
                 ucDown.SetNO(i + 1);
                 ucDown.baudrate = SysCfg.Baudrate;
-                ucDown.ShowMacAddr((bool)WorkOnBoards.isMacAddr);
-                ucDown.ShowFreqOffset((bool)WorkOnBoards.isFreqCalib);
+                ucDown.ShowMacAddr(WorkOnBoards.isMacAddr);
+                ucDown.ShowFreqOffset(WorkOnBoards.isFreqCalib);
                 // Only the first control shows the column header.
                 ucDown.showHeader(i == 0);
                 ucDown.OnDownLoadEnd += Uc_OnDownLoadEnd;
@@ -799,7 +799,7 @@ namespace BradeTor
                                 chk.IsChecked = false;
                             }
                         }
-                        SysCfg.IsSwBoot = (bool)chk.IsChecked ? true : false;
+                        SysCfg.IsSwBoot = (bool)chk.IsChecked;
                         WorkOnBoards.isSwBoot = SysCfg.IsSwBoot;
                     }
                     break;
@@ -812,7 +812,7 @@ namespace BradeTor
                                 chk.IsChecked = false;
                             }
                         }
-                        SysCfg.IsJTAGSWD = (bool)chk.IsChecked ? true : false;
+                        SysCfg.IsJTAGSWD = (bool)chk.IsChecked;
                         CheckSingleCondition(UI_CONFIG.JtagSWD, (bool)chk.IsChecked ? 1 : 0);
                     }
                     break;
@@ -825,7 +825,7 @@ namespace BradeTor
                                 chk.IsChecked = false;
                             }
                         }
-                        SysCfg.IsReadProtec = (bool)chk.IsChecked ? true : false;
+                        SysCfg.IsReadProtec = (bool)chk.IsChecked;
                         CheckSingleCondition(UI_CONFIG.ReadProtect, (bool)chk.IsChecked ? 1 : 0);
                     }
                     break;
@@ -833,7 +833,7 @@ namespace BradeTor
                     // Calibration changes which ports the slots may use, because the dongle port
                     // is hidden from them only while calibration is on. It also changes the height
                     // of each control.
-                    SysCfg.IsFreqCalib = (bool)chk.IsChecked ? true : false;
+                    SysCfg.IsFreqCalib = (bool)chk.IsChecked;
                     stpFreqOffset.Visibility = SysCfg.IsFreqCalib ? Visibility.Visible : Visibility.Collapsed;
                     TextChanged(new object(), null);
                     RefreshPorts();
@@ -842,16 +842,16 @@ namespace BradeTor
                         for (int i = 0; i < ucDowns.Count; i++)
                         {
                             ucDowns[i].showHeader(i == 0);
-                            ucDowns[i].ShowFreqOffset((bool)SysCfg.IsFreqCalib);
+                            ucDowns[i].ShowFreqOffset(SysCfg.IsFreqCalib);
                         }
                     }
                     break;
                 case "chkEarse":
-                    SysCfg.IsEarseFlash = (bool)chk.IsChecked ? true : false;
+                    SysCfg.IsEarseFlash = (bool)chk.IsChecked;
                     CheckSingleCondition(UI_CONFIG.EarseFlash, (bool)chk.IsChecked ? 1 : 0);
                     break;
                 case "chkMacAddr":
-                    bool isMac = (bool)chk.IsChecked ? true : false;
+                    bool isMac = (bool)chk.IsChecked;
                     // Switching MAC assignment resets every port to INIT with the placeholder for
                     // the new mode. Six zero bytes mean the port is waiting for an address; six
                     // 0xFF bytes mean no address is written.
@@ -871,27 +871,27 @@ namespace BradeTor
                     }
                     CheckSingleCondition(UI_CONFIG.MacAddr, (bool)chk.IsChecked ? 1 : 0);
                     btnDownload.IsEnabled = true;
-                    txbBtStartAddr.IsEnabled = (bool)chk.IsChecked ? true : false;
-                    txbBtEndAddr.IsEnabled = (bool)chk.IsChecked ? true : false;
+                    txbBtStartAddr.IsEnabled = (bool)chk.IsChecked;
+                    txbBtEndAddr.IsEnabled = (bool)chk.IsChecked;
                     // The address checks run again so bits 2 and 3 match the new mode.
                     txb_TextChanged(new object(), null);
                     ShowMacAddr(SysCfg.IsMacAddr);
                     gridMacAddr.IsEnabled = !isLock;
                     break;
                 case "chkAppFilePath":
-                    SysCfg.IsAppSelected = (bool)chk.IsChecked ? true : false;
+                    SysCfg.IsAppSelected = (bool)chk.IsChecked;
                     CheckSingleCondition(UI_CONFIG.AppFile, (bool)chk.IsChecked ? 1 : 0);
                     break;
                 case "chkOTPEfuseFilePath":
-                    SysCfg.IsOTPEfuseSelected = (bool)chk.IsChecked ? true : false;
+                    SysCfg.IsOTPEfuseSelected = (bool)chk.IsChecked;
                     CheckSingleCondition(UI_CONFIG.OTPEfuseFile, (bool)chk.IsChecked ? 1 : 0);
                     break;
                 case "chkCfgFilePath":
-                    SysCfg.IsCfgSelected = (bool)chk.IsChecked ? true : false;
+                    SysCfg.IsCfgSelected = (bool)chk.IsChecked;
                     CheckSingleCondition(UI_CONFIG.CfgFile, (bool)chk.IsChecked ? 1 : 0);
                     break;
                 case "chkUserFilePath":
-                    SysCfg.IsUserSelected = (bool)chk.IsChecked ? true : false;
+                    SysCfg.IsUserSelected = (bool)chk.IsChecked;
                     CheckSingleCondition(UI_CONFIG.UserFile, (bool)chk.IsChecked ? 1 : 0);
                     break;
 
@@ -1437,7 +1437,7 @@ namespace BradeTor
                     gridExcel.Visibility = Visibility.Visible;
                     break;
             }
-            bool sta = (bool)radExcelType.IsChecked ? true : false;
+            bool sta = (bool)radExcelType.IsChecked;
             // Switching between range and Excel makes every reserved or held address meaningless.
             // Reservations are cleared and the ports return to INIT.
             if (sta != SysCfg.IsUseExcelMac)
@@ -2208,7 +2208,7 @@ namespace BradeTor
         {
             // Collects every missing setting into one numbered message, one item per line, and
             // returns false if any setting is missing.
-            bool zn = languageType == "zh-CN" ? true : false;
+            bool zn = languageType == "zh-CN";
             string Msg = string.Empty;
             int index = 1;
             string str = string.Empty;
@@ -2712,7 +2712,7 @@ namespace BradeTor
                 ucDowns[i].btnLog.IsEnabled = sta;
                 // A slot's port choice stays fixed while its serial port is open or while the
                 // window is locked.
-                ucDowns[i].cboPorts.IsEnabled = ucDowns[i].Board.sPort.IsOpen ? false : ucDowns[i].isLock ? false : true;
+                ucDowns[i].cboPorts.IsEnabled = !(ucDowns[i].Board.sPort.IsOpen || ucDowns[i].isLock);
             }
         }
 
@@ -2842,7 +2842,7 @@ namespace BradeTor
         /// </summary>
         private void SetUILang()
         {
-            bool zn = languageType == "zh-CN" ? true : false;
+            bool zn = languageType == "zh-CN";
             Version? curVer = Assembly.GetExecutingAssembly().GetName().Version;
             if (curVer != null)
             {
@@ -3245,7 +3245,7 @@ namespace BradeTor
             {
                 return false;
             }
-            bool zn = languageType == "zh-CN" ? true : false;
+            bool zn = languageType == "zh-CN";
             if (!File.Exists(filename))
             {
                 OpenFileDialog openFile = new OpenFileDialog
@@ -3289,9 +3289,8 @@ namespace BradeTor
                     else
                     {
                         string str = zn ? "加载Excel文件失败。" : "Failed to load Excel file.";
-                        str0 = str;
-                        Uc_OnShowLog(str0);
-                        Uc_OnSaveLog(str0);
+                        Uc_OnShowLog(str);
+                        Uc_OnSaveLog(str);
                         return false;
                     }
                     #endregion
@@ -3453,9 +3452,8 @@ namespace BradeTor
                     {
                         str = "";
                     }
-                    string str1 = str;
-                    Uc_OnShowLog(str1);
-                    Uc_OnSaveLog(str1);
+                    Uc_OnShowLog(str);
+                    Uc_OnSaveLog(str);
                     CheckSingleCondition(UI_CONFIG.UseExcelMac, 0);
                     return false;
                 }
@@ -3467,9 +3465,8 @@ namespace BradeTor
                 {
                     str = "";
                 }
-                string str1 = str;
-                Uc_OnShowLog(str1);
-                Uc_OnSaveLog(str1);
+                Uc_OnShowLog(str);
+                Uc_OnSaveLog(str);
                 CheckSingleCondition(UI_CONFIG.UseExcelMac, 0);
                 return false;
             }

@@ -166,7 +166,7 @@ namespace BradeTor
         }
         public void SetPortMode(bool isp)
         {
-            sPort.DtrEnable = isp ? true: false;
+            sPort.DtrEnable = isp;
             sPort.RtsEnable = false;
             Thread.Sleep(30);
             sPort.RtsEnable = true;
@@ -343,16 +343,13 @@ namespace BradeTor
         {
             rxd = null; if (!sPort.IsOpen) return false;
             if (txd == null || txd.Length == 0) return false;
-            rxd = null;
             if (!sPort_Send(txd)) return false;
             // rxlen of 0 means fire-and-forget. The call succeeds once the bytes are written and
             // no reply is awaited.
             if (rxlen == 0) return true;
 
-            byte[] rxData;
-            if(sPort_RecvEx(out rxData, rxlen, timeout))
+            if(sPort_RecvEx(out rxd, rxlen, timeout))
             {
-                rxd = rxData; rxData = null;
                 return true;
             }
 

@@ -108,7 +108,7 @@ namespace BradeTor
                     }
                     prbStatus.Value = value;
                     prbStatus.Maximum = max;
-                    prbStatus.Foreground = (Brush)brush;
+                    prbStatus.Foreground = brush;
                 } );
             }
             catch (Exception)
@@ -195,7 +195,7 @@ namespace BradeTor
                         Board.Close();
                     }
                     this.IsLockUI = false;
-                    this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+                    this.cboPorts.IsEnabled = !(Board.sPort.IsOpen || isLock);
                     this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
                     this.txbMacAddr.Text = FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16);
                     msg = ((ucNO).ToString()) + "#:" + port + " " + "MAC:"+FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16) +" "+ msg;
@@ -237,7 +237,7 @@ namespace BradeTor
             }
             FreqCal.Reset();
             this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
-            this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+            this.cboPorts.IsEnabled = !(Board.sPort.IsOpen || isLock);
             LastOpenSta = Board.sPort.IsOpen;
             if (!Board.sPort.IsOpen)
             {
@@ -284,7 +284,7 @@ namespace BradeTor
             this.Dispatcher.Invoke(() =>
             {
                 this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
-                this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+                this.cboPorts.IsEnabled = !(Board.sPort.IsOpen || isLock);
                 LastOpenSta = Board.sPort.IsOpen;
             });
             if (!Board.sPort.IsOpen)
@@ -295,7 +295,7 @@ namespace BradeTor
             this.Dispatcher.Invoke(() =>
             {
                 this.IsLockUI = false;
-                this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+                this.cboPorts.IsEnabled = !(Board.sPort.IsOpen || isLock);
                 this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
             });
                 
@@ -321,7 +321,7 @@ namespace BradeTor
             this.Dispatcher.Invoke(() =>
             {
                 this.IsLockUI = false;
-                this.cboPorts.IsEnabled = Board.sPort.IsOpen || isLock == true ? false : true;
+                this.cboPorts.IsEnabled = !(Board.sPort.IsOpen || isLock);
                 this.btnDownload.IsEnabled = !Board.sPort.IsOpen;
                 UCInformation info = new UCInformation();
                 info.MacAddr = Board.bluetoothAddrInfo;
