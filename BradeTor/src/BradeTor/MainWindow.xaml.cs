@@ -1625,7 +1625,7 @@ namespace BradeTor
         }
         /// <summary>
         /// Handles one finished download taken from queueDownloadEnd. info.No is 1-based. For the
-        /// counters, Status 2 counts as success and Status 3 as failure.
+        /// counters, Status OK counts as success and Status FAIL as failure.
         /// </summary>
         private void SaveInfo(UCInformation info)
         {
@@ -1646,12 +1646,12 @@ namespace BradeTor
                 }
                 // The address column is the primary key, so storing an address that is already
                 // there fails. The download is then reported as failed with a database message.
-                if (info.Status == 2)
+                if (info.Status == (int)WorkOnBoards.OPSTA.OK)
                 {
                     //存入数据库
                     if (!SetBTAddr(info.MacAddr))
                     {
-                        info.Status = 3;
+                        info.Status = (int)WorkOnBoards.OPSTA.FAIL;
                         info.ProcMsg = "保存到数据库失败";
                         info.LogMsg = $"{DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}: {up.ucNO}#:{up.curPort} 蓝牙地址:{ CylaTo.FirmwareFile.BytesToHexStr(up.Board.bluetoothAddrInfo, ":")} 下载失败！保存到数据库失败";
                     }
@@ -1695,13 +1695,13 @@ namespace BradeTor
                     }
                 }
             }
-            WriteQty(1, info.Status == 3 ? 1 : 0, info.Status == 2 ? 1 : 0);
+            WriteQty(1, info.Status == (int)WorkOnBoards.OPSTA.FAIL ? 1 : 0, info.Status == (int)WorkOnBoards.OPSTA.OK ? 1 : 0);
             up.Board.downLoadSta = (WorkOnBoards.OPSTA)info.Status;
             up.Board_OnFlashProc((WorkOnBoards.OPSTA)info.Status, info.ProcMsg, 100, 100);
             Uc_OnSaveLog(info.LogMsg);
             Uc_OnShowLog(info.LogMsg);
             //如果此端口的下载成功，并且需要频偏校准，添加到下载校准队列
-            if (info.Status == 2 && SysCfg.IsFreqCalib)
+            if (info.Status == (int)WorkOnBoards.OPSTA.OK && SysCfg.IsFreqCalib)
             {
                 // Only successful ports are queued for frequency calibration. TimerDongle_Tick
                 // then runs them one at a time.

@@ -837,14 +837,14 @@ namespace BradeTor
             {
                 // time_per_byte is a per-byte cost chosen from clock and lane count: slower clocks
                 // and a single lane cost more. For example, 8 MHz dual-lane gives 2.
-                if ((int)flashClock < 4000000) time_per_byte = 12;
-                else if ((int)flashClock < 8000000) time_per_byte = 5;
+                if (flashClock < FLASH_CLOCK.Hz_4M) time_per_byte = 12;
+                else if (flashClock < FLASH_CLOCK.Hz_8M) time_per_byte = 5;
                 else time_per_byte = 3;
             }
             else if(width == FLASH_WIDTH.DOUBLE_LANES)
             {
-                if ((int)flashClock < 4000000) time_per_byte = 6;
-                else if ((int)flashClock < 8000000) time_per_byte = 3;
+                if (flashClock < FLASH_CLOCK.Hz_4M) time_per_byte = 6;
+                else if (flashClock < FLASH_CLOCK.Hz_8M) time_per_byte = 3;
                 else time_per_byte = 2;
             }
             byte[] rxd;

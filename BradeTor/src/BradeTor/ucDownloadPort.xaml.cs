@@ -327,12 +327,12 @@ namespace BradeTor
                 info.MacAddr = Board.bluetoothAddrInfo;
                 info.IsSetMacAddr = WorkOnBoards.isMacAddr;
                 info.No = ucNO;
-                // An empty string from Run means success and gives Status 2; any other value,
-                // including null, is a failure with Status 3.
+                // An empty string from Run means success and gives Status OK; any other value,
+                // including null, is a failure with Status FAIL.
                 if (res == string.Empty)
                 {
                     info.LogMsg = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ": " + ucNO + "#:" + portname + " " + "蓝牙地址:" + FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16) + " " + "下载成功！";
-                    info.Status = 2;
+                    info.Status = (int)WorkOnBoards.OPSTA.OK;
                     info.ProcMsg = $"下载成功！{sw.ElapsedMilliseconds / 1000.0:f1}sec";
                     this.txbMacAddr.Text = FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16);
                 }
@@ -341,7 +341,7 @@ namespace BradeTor
                     info.LogMsg = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ": " + ucNO + "#:" + portname + " " + "蓝牙地址:" + FirmwareFile.BytesToHexStr(Board.bluetoothAddrInfo, ":", 16) + " " + "下载失败！" + res;
                     // Null is mapped to an empty string so the progress message is never null.
                     info.ProcMsg = res == null ? "" : res;
-                    info.Status = 3;
+                    info.Status = (int)WorkOnBoards.OPSTA.FAIL;
                 }
                 OnDownLoadEnd?.Invoke(ucNO, info);
             });
